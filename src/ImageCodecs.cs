@@ -1,0 +1,138 @@
+using log4net;
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+internal static class ImageCodecs
+{
+    private static readonly ILog Log;
+
+    private static IDictionary<Tuple<string, Guid>, IEnumerable<string>> decoders;
+
+    private static IDictionary<Tuple<string, Guid>, IEnumerable<string>> encoders;
+
+    static ImageCodecs()
+    {
+        ImageCodecs.Log = MainApplication.Logger;
+        ImageCodecs.Initialize();
+    }
+
+    public static IDictionary<Tuple<string, Guid>, IEnumerable<string>> Decoders
+    {
+        get
+        {
+            return ImageCodecs.decoders;
+        }
+        private set
+        {
+            ImageCodecs.decoders = value;
+        }
+    }
+
+    public static IDictionary<Tuple<string, Guid>, IEnumerable<string>> Encoders
+    {
+        get
+        {
+            return ImageCodecs.encoders;
+        }
+        private set
+        {
+            ImageCodecs.encoders = value;
+        }
+    }
+
+    private static void Initialize()
+    {
+        ImageCodecs.Log.Info(Module1.ar<string>(3342319734u));
+        ImageCodecs.Decoders = new Dictionary<Tuple<string, Guid>, IEnumerable<string>>();
+        ImageCodecs.Log.Info(string.Format(Module1.aq<string>(312311513u), (object)ImageCodecs.Decoders.Keys.Count));
+        ImageCodecs.AddCodecs(ImageCodecInfo.GetImageDecoders(), ImageCodecs.Decoders);
+        ImageCodecs.Encoders = new Dictionary<Tuple<string, Guid>, IEnumerable<string>>();
+        ImageCodecs.Log.Info(string.Format(Module1.aq<string>(559438443u), (object)ImageCodecs.Encoders.Keys.Count));
+        ImageCodecs.AddCodecs(ImageCodecInfo.GetImageEncoders(), ImageCodecs.Encoders);
+    }
+
+    private static void AddCodecs(IEnumerable<ImageCodecInfo> codecs, IDictionary<Tuple<string, Guid>, IEnumerable<string>> map)
+    {
+        foreach (ImageCodecInfo codec in codecs)
+        {
+            map.Add(new Tuple<string, Guid>(codec.FormatDescription, codec.FormatID), codec.FilenameExtension.Replace(Module1.ao<string>(2904799254u), string.Empty).Split(new string[]
+            {
+                Module1.ao<string>(3555040328u)
+            }, StringSplitOptions.RemoveEmptyEntries));
+        }
+    }
+
+    public static void SaveImage(Image image, string path, long quality = 100L)
+    {
+        FileInfo file = new FileInfo(path);
+        int retries = 3;
+        while (true)
+        {
+            try
+            {
+                retries--;
+                if (file.Exists)
+                {
+                    file.Delete();
+                }
+            }
+            catch (IOException)
+            {
+                Thread.Sleep(100);
+                if (retries >= 1)
+                {
+                    continue;
+                }
+                throw;
+            }
+            break;
+        }
+        ImageCodecInfo codec = ImageCodecs.FindEncoder(file.Extension);
+        if (codec == null)
+        {
+            throw new Exception(string.Format(Module1.ar<string>(1340007423u), file.Extension));
+        }
+        EncoderParameters parameters = ImageCodecs.CreateEncoderParameters(quality);
+        image.Save(path, codec, parameters);
+    }
+
+    public static string FindExtensionByFormatId(Guid formatId)
+    {
+        return (from kvp in ImageCodecs.Encoders
+                where kvp.Key.Item2 == formatId
+                select kvp.Value.FirstOrDefault<string>()).FirstOrDefault<string>();
+    }
+
+    public static string FindDescriptionByFormatId(Guid formatId)
+    {
+        return (from kvp in ImageCodecs.Encoders
+                where kvp.Key.Item2 == formatId
+                select kvp.Key.Item1).FirstOrDefault<string>();
+    }
+
+    private static EncoderParameters CreateEncoderParameters(long quality)
+    {
+        EncoderParameters parameters = new EncoderParameters();
+        Encoder encoder = Encoder.Quality;
+        parameters.Param[0] = new EncoderParameter(encoder, quality);
+        return parameters;
+    }
+
+    public static ImageCodecInfo FindEncoder(string extension)
+    {
+        Guid formatId = (from kvp in ImageCodecs.Encoders
+                         where kvp.Value.Any(x => x.Equals(extension.Replace(Module1.ao<string>(1849103527u), string.Empty), StringComparison.InvariantCultureIgnoreCase))
+                         select kvp.Key.Item2).FirstOrDefault<Guid>();
+        ImageCodecInfo imageCodecInfo = ImageCodecInfo.GetImageEncoders().FirstOrDefault(codecInfo => codecInfo.FormatID == formatId);
+        if (imageCodecInfo == null)
+        {
+            throw new Exception(string.Format(Module1.ar<string>(2746203599u), extension, formatId));
+        }
+        return imageCodecInfo;
+    }
+}

@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Watermark.Models;
+
+internal class SettingsCollector
+{
+    public IEnumerable<SettingDescriptor> CollectSettings(Session session)
+    {
+        List<SettingDescriptor> events = new List<SettingDescriptor>();
+
+   
+        if (!session.ImageSources.Any())
+        {
+            events.Add(new SettingDescriptor("Did", typeof(ImageSource), ResourceStrings.LocalizedText113, null));
+        }
+
+        if (!session.Layers.Any())
+        {
+            events.Add(new SettingDescriptor("Did", typeof(Layer), ResourceStrings.LocalizedText116, null));
+        }
+
+        if (!session.Profiles.Any())
+        {
+            events.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText117, null));
+        }
+
+        foreach (var layer in session.Layers)
+        {
+            if (layer.TextCounterIncrement > 0 && !layer.TextCounterStart.HasValue)
+            {
+                events.Add(new SettingDescriptor("Did", typeof(Layer), ResourceStrings.LocalizedText114, layer));
+            }
+        }
+        
+
+        if (session.Profiles.All(p => !(p.FileSaveToFileEnabled || p.UploadEnable)))
+        {
+            events.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText115, null));
+        }
+
+        /*
+         Чтение конфигурации профиля
+         */
+
+        foreach (var profile in session.Profiles)
+        {
+            if (profile.FileSaveToFileEnabled)
+            {
+                if (string.IsNullOrEmpty(profile.FileDestination))
+                {
+                    events.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText118, profile));
+                }
+                if (profile.FileRenameFiles && string.IsNullOrEmpty(profile.FilePrefix))
+                {
+                    events.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText119, profile));
+                }
+                if (profile.FileRenameFiles)
+                {
+                    if (!profile.FileCounterStart.HasValue)
+                    {
+                        events.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText121, profile));
+                    }
+                    if (profile.FileCounterIncrement < 1)
+                    {
+                        events.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText120, profile));
+                    }
+
+                }
+            }
+
+            if (profile.UploadEnable)
+            {
+                foreach (var cloud in profile.UploadProviderCredentials)
+                {
+                    if (cloud.Enabled && !cloud.HasConnected)
+                    {
+                        events.Add(new SettingDescriptor("Did", typeof(Watermark.UploadProviders.UploadProviderCredential), String.Format(ResourceStrings.LocalizedText122, cloud.ProviderName), profile));
+                    }
+
+                }
+            }
+            
+        }
+
+
+        return events;
+    }
+}

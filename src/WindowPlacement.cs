@@ -1,0 +1,53 @@
+using System;
+using System.Windows;
+using System.Windows.Forms;
+
+internal static class WindowPlacement
+{
+	public static void Restore(string windowState, Window control)
+	{
+		if (string.IsNullOrEmpty(windowState))
+		{
+			return;
+		}
+		string[] array = windowState.Split('|');
+		string text = array[4];
+		if (text == Module1.ar<string>(1738882384u))
+		{
+			if (GetScreenLayout() != array[7])
+			{
+				return;
+			}
+			control.Left = double.Parse(array[0]);
+			control.Top = double.Parse(array[1]);
+			control.Width = double.Parse(array[2]);
+			control.Height = double.Parse(array[3]);
+			control.WindowStartupLocation = WindowStartupLocation.Manual;
+			control.WindowState = WindowState.Normal;
+		}
+		else if (text == Module1.ar<string>(3252060513u))
+		{
+			control.Left = double.Parse(array[5]);
+			control.Top = double.Parse(array[6]);
+			control.WindowStartupLocation = WindowStartupLocation.Manual;
+			control.WindowState = WindowState.Maximized;
+		}
+	}
+
+	public static string Save(Window window)
+	{
+		return string.Concat(window.Left, Module1.ap<string>(769385081u), window.Top, Module1.ar<string>(3679988325u), window.Width, Module1.ap<string>(769385081u), window.Height, Module1.ap<string>(769385081u), window.WindowState, Module1.ap<string>(769385081u), window.Left + window.Width / 2.0, Module1.aq<string>(3364194851u), window.Top + window.Height / 2.0, Module1.ao<string>(3612088424u), GetScreenLayout());
+	}
+
+	private static string GetScreenLayout()
+	{
+		string result = "";
+		Screen[] allScreens = Screen.AllScreens;
+		for (int i = 0; i < allScreens.Length; i++)
+		{
+			Screen screen = allScreens[i];
+			result = result + screen.WorkingArea;
+		}
+		return result;
+	}
+}
