@@ -82,7 +82,7 @@ namespace Watermark.Lib
             return destImage;
         }
 
-        public static Image ImageFromFileCloned(string path, bool useEmbeddedColourInfo)
+        public static Image ImageFromFileCloned(this string path, bool useEmbeddedColourInfo)
         {
             try
             {

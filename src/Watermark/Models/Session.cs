@@ -40,7 +40,7 @@ namespace Watermark.Models
             Layers = new BindingList<Layer>();
             Layers.ListChanged += (s, e) => OnPropertyChanged("Layers");
             Profiles = new BindingList<Profile>();
-            Profiles.ListChanged += (s, e) => OnPropertyChanged("Layers");
+            Profiles.ListChanged += (s, e) => OnPropertyChanged("Profiles");
         }
 
         public Guid SessionGuid

@@ -268,7 +268,7 @@ namespace Watermark.Processing
 
 			// Previews take the cached image. Final renders load the file each time, honouring the
 			// session's embedded colour setting.
-			var overlay = (Bitmap)(isPreview ? _cachedImage.GetImage(layer.ImageSource) : layer.ImageSource.ImageFromFileCloned(job.Session.UseEmbeddedColourInformation));
+			var overlay = (Bitmap)(isPreview ? _cachedImage.GetImage(layer.ImageSource, job.Session.HighQualityPreview, job.Session.UseEmbeddedColourInformation) : layer.ImageSource.ImageFromFileCloned(job.Session.UseEmbeddedColourInformation));
 			if (overlay != null)
 			{
 				try

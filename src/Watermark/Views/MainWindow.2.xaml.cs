@@ -593,7 +593,7 @@ namespace Watermark.Views
             // Font
             cmbFont.ItemsSource = new InstalledFontCollection()
                                       .Families
-                                      .Where(f => f.IsStyleAvailable(FontStyle.Regular))
+                                      .Where(f => f.IsStyleAvailable(System.Drawing.FontStyle.Regular))
                                       .Select(f => new {Name = f.Name})
                                       .ToArray();
             cmbFont.DisplayMemberPath = "Name";
@@ -1104,6 +1104,7 @@ namespace Watermark.Views
             }
             else
             {
+                Settings.Default.Geometry_MainWindow = WindowPlacement.Save(this);
                 System.Windows.Forms.Application.Exit();
             }
             
@@ -1487,13 +1488,13 @@ namespace Watermark.Views
             using (var fontDlg = new System.Windows.Forms.FontDialog())
             {
                 fontDlg.Font = new FontConverter().ConvertFromString(CurrentLayer.TextFont) as Font;
-                FontStyle fontStyle = FontStyle.Regular;
+                FontStyle fontStyle = System.Drawing.FontStyle.Regular;
                 if (CurrentLayer.TextBold)
-                    fontStyle |= FontStyle.Bold;
+                    fontStyle |= System.Drawing.FontStyle.Bold;
                 if (CurrentLayer.TextItalic)
-                    fontStyle |= FontStyle.Italic;
+                    fontStyle |= System.Drawing.FontStyle.Italic;
                 if (CurrentLayer.TextUnderline)
-                    fontStyle |= FontStyle.Underline;
+                    fontStyle |= System.Drawing.FontStyle.Underline;
                 fontDlg.Font = CurrentLayer.TextSizePercentageOfImage
                                    ? new Font(fontDlg.Font, fontStyle)
                                    : new Font(

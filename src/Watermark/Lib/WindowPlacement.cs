@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 internal static class WindowPlacement
 {
-	public static void Restore(string windowState, Window control)
+	public static void GeometryFromString(string windowState, Window control)
 	{
 		if (string.IsNullOrEmpty(windowState))
 		{

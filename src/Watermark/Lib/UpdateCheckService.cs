@@ -4,10 +4,27 @@ using System.Net;
 using System.Threading;
 using log4net;
 using RestSharp;
+using Watermark.Models;
 
-internal class UpdateChecker : UpdateCheckerBase
+namespace Watermark.Lib
 {
-	private bool _notifyUserOnUpdateFound;
+public delegate void UpdateNotificationHandler(object sender, UpdateNotification notification);
+
+/// <summary>
+/// Checks the update file once the scheduled time has come and reports the notification it
+/// holds, or null for a failed check that is not silent.
+/// </summary>
+public interface IUpdateCheckService
+{
+	event UpdateNotificationHandler UpdateNotificationEvent;
+
+	void ScheduleNextCheck(DateTime time, bool silent);
+}
+
+
+public class UpdateCheckService : IUpdateCheckService
+{
+	private bool _silent;
 
 	private DateTime? _lastCheck;
 
@@ -19,7 +36,7 @@ internal class UpdateChecker : UpdateCheckerBase
 
 	private readonly string _updateEndpoint;
 
-	public event UpdateAvailableHandler UpdateAvailable;
+	public event UpdateNotificationHandler UpdateNotificationEvent;
 
 	public DateTime? LastCheck
 	{
@@ -45,7 +62,7 @@ internal class UpdateChecker : UpdateCheckerBase
 		}
 	}
 
-	public UpdateChecker(ILog Log, string updateEndpoint)
+	public UpdateCheckService(ILog Log, string updateEndpoint)
 	{
 		_log = Log;
 		_worker = new BackgroundWorker();
@@ -55,11 +72,11 @@ internal class UpdateChecker : UpdateCheckerBase
 		_worker.RunWorkerCompleted += Worker_RunWorkerCompleted;
 	}
 
-	public void ScheduleCheck(DateTime time, bool notifyUserOnUpdateFound)
+	public void ScheduleNextCheck(DateTime time, bool silent)
 	{
 		_log.Info(string.Format(Module1.ao<string>(2150938044u), time));
-		_notifyUserOnUpdateFound = notifyUserOnUpdateFound;
-		_vWBdefYBQRm1maOxTYcWBAytEOg = time;
+		_silent = silent;
+		_nextCheck = time;
 		if (!_worker.IsBusy)
 		{
 			_worker.RunWorkerAsync();
@@ -69,14 +86,18 @@ internal class UpdateChecker : UpdateCheckerBase
 	private void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 	{
 		_log.Info(Module1.ao<string>(1765566920u));
-		_b16F7ucwOygLfCuhcGdrbK37bD = DateTime.Now;
-		_vWBdefYBQRm1maOxTYcWBAytEOg = null;
+		_lastCheck = DateTime.Now;
+		_nextCheck = null;
 		if (e.Result != null)
 		{
 			Watermark.Models.UpdateNotification updateNotification = (Watermark.Models.UpdateNotification)e.Result;
-			updateNotification._TpWa9Z681gCsCKoWzK05C1muCvs = _notifyUserOnUpdateFound;
+			updateNotification.Silent = _silent;
 			_log.Info(string.Format(Module1.ar<string>(1662503616u), updateNotification.ProductVersion));
 			OnUpdateAvailable(updateNotification);
+		}
+		else if (!_silent)
+		{
+			OnUpdateAvailable(null);
 		}
 	}
 
@@ -84,11 +105,11 @@ internal class UpdateChecker : UpdateCheckerBase
 	{
 		try
 		{
-			while (_vWBdefYBQRm1maOxTYcWBAytEOg.HasValue)
+			while (_nextCheck.HasValue)
 			{
-				if (DateTime.Now >= _vWBdefYBQRm1maOxTYcWBAytEOg.GetValueOrDefault())
+				if (DateTime.Now >= _nextCheck.GetValueOrDefault())
 				{
-					_log.Info(string.Format(Module1.ao<string>(3451420192u), _vWBdefYBQRm1maOxTYcWBAytEOg));
+					_log.Info(string.Format(Module1.ao<string>(3451420192u), _nextCheck));
 					break;
 				}
 				Thread.Sleep(2000);
@@ -120,10 +141,11 @@ internal class UpdateChecker : UpdateCheckerBase
 
 	protected virtual void OnUpdateAvailable(Watermark.Models.UpdateNotification e)
 	{
-		UpdateAvailableHandler handler = UpdateAvailable;
+		UpdateNotificationHandler handler = UpdateNotificationEvent;
 		if (handler != null)
 		{
 			handler(this, e);
 		}
 	}
+}
 }

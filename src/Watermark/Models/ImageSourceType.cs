@@ -1,0 +1,8 @@
+namespace Watermark.Models
+{
+    public enum ImageSourceType
+    {
+        File,
+        Folder
+    }
+}

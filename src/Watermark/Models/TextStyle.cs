@@ -1,0 +1,9 @@
+namespace Watermark.Models
+{
+    public enum TextStyle
+    {
+        Normal,
+        Embossed,
+        TransparentEmbossed
+    }
+}
