@@ -433,6 +433,7 @@ namespace Watermark.Views
         {
             base.OnContentRendered(e);
             WApp_PreviewRequestEvent(this, e);
+            InitWelcome();
         }
 
         /// <summary>
