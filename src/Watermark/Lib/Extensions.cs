@@ -98,6 +98,8 @@ namespace Watermark.Lib
                     using (Image img = Image.FromStream(fs))
                     {
                         bmpClone = new Bitmap(img);
+                        // The copy keeps the source's DPI, which output saved as is preserves.
+                        bmpClone.SetResolution(img.HorizontalResolution, img.VerticalResolution);
                     }
                 }
 

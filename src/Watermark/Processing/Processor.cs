@@ -359,27 +359,44 @@ internal class Processor : IProcessor
     {
         _logger.Debug(string.Format("Saving Image: {0}", outputFileInfo.FullName));
 
+        ImageIO.SaveImage(profileImage, outputFileInfo.FullName, profile.ImageFormatOriginal ? 100L : profile.ImageFormatOutputQuality);
+
         if (profile.ImageFormatPreserveExif)
         {
-            CopyExif(request.ImageSource, profileImage);
+            CopyExif(request.ImageSource, outputFileInfo.FullName);
         }
-
-        ImageIO.SaveImage(profileImage, outputFileInfo.FullName, profile.ImageFormatOriginal ? 100L : profile.ImageFormatOutputQuality);
     }
 
     /// <summary>
-    /// Copies every metadata item (EXIF, GPS) of the source file onto the image, so that saving
-    /// writes them into the output.
+    /// Copies the EXIF (APP1) segments of a JPEG source into a saved JPEG output, right after its
+    /// start marker. Other formats carry no such segments and are left as saved.
     /// </summary>
-    internal static void CopyExif(string sourcePath, Image target)
+    internal static void CopyExif(string sourcePath, string outputPath)
     {
-        using (var fs = new FileStream(Environment.ExpandEnvironmentVariables(sourcePath), FileMode.Open, FileAccess.Read))
-        using (var source = Image.FromStream(fs, false, false))
+        var source = File.ReadAllBytes(Environment.ExpandEnvironmentVariables(sourcePath));
+        var output = File.ReadAllBytes(outputPath);
+        if (!IsJpeg(source) || !IsJpeg(output)) return;
+
+        var exif = new MemoryStream();
+        // Segments follow the start marker as FF, marker, two length bytes (which count
+        // themselves), until the start of scan (DA) where the image data begins.
+        for (var i = 2; i + 4 <= source.Length && source[i] == 0xFF && source[i + 1] != 0xDA;)
         {
-            foreach (var item in source.PropertyItems)
-                target.SetPropertyItem(item);
+            var length = (source[i + 2] << 8) | source[i + 3];
+            if (source[i + 1] == 0xE1) exif.Write(source, i, length + 2);
+            i += length + 2;
+        }
+
+        if (exif.Length == 0) return;
+        using (var fs = new FileStream(outputPath, FileMode.Create))
+        {
+            fs.Write(output, 0, 2);
+            exif.WriteTo(fs);
+            fs.Write(output, 2, output.Length - 2);
         }
     }
+
+    private static bool IsJpeg(byte[] data) => data.Length > 4 && data[0] == 0xFF && data[1] == 0xD8;
 
     internal FileInfo GetOutputFile(Job request, Profile profile)
     {
