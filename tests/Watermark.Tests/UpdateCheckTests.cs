@@ -31,6 +31,7 @@ namespace Watermark.Tests
                 context.Response.StatusCode = (int) status;
                 context.Response.ContentType = "application/json";
                 var body = Encoding.UTF8.GetBytes(json);
+                context.Response.ContentLength64 = body.Length;
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();
                 listener.Stop();
