@@ -17,7 +17,7 @@ internal static class ImageCodecs
 
     static ImageCodecs()
     {
-        ImageCodecs.Log = MainApplication.Logger;
+        ImageCodecs.Log = Watermark.App.Logger;
         ImageCodecs.Initialize();
     }
 

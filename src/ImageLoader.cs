@@ -34,7 +34,7 @@ internal class ImageLoader
             return _preview;
         }
 
-        System.Drawing.Bitmap bitmap = (System.Drawing.Bitmap)ImageHelper.LoadImage(formName, isJob);
+        System.Drawing.Bitmap bitmap = (System.Drawing.Bitmap)Watermark.Lib.Extensions.ImageFromFileCloned(formName, isJob);
         if (bitmap == null)
             return null;
 
@@ -45,7 +45,7 @@ internal class ImageLoader
         else
         {
             bitmap.SetResolution(72.0f, 72.0f);
-            _preview = ImageHelper.ResizeImage(bitmap, 2048, null);
+            _preview = Watermark.Lib.Extensions.CreateNewResizedImage(bitmap, 2048, null);
             bitmap.Dispose();
         }
 
