@@ -52,6 +52,7 @@ namespace Watermark.Tests
         {
             var validator = new SessionValidator();
             var empty = validator.ValidateSession(new Session()).Select(e => e.ErrorMessage).ToList();
+            Assert.DoesNotContain(null, empty);
             Assert.Equal(new[] {I8n.Strings.Val_ImageSource, I8n.Strings.Val_NoLayers, I8n.Strings.Val_NoProfiles, I8n.Strings.Val_NoActiveProfiles}, empty);
 
             var session = new Session();
