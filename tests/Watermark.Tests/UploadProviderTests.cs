@@ -53,7 +53,7 @@ namespace Watermark.Tests
         public void DropboxTakesTheTokenFromItsRedirectOnly()
         {
             var dropbox = UploadProvider.Providers.OfType<DropboxUploadProvider>().Single();
-            const string redirect = "http://localhost/123Watermark/dropbox";
+            const string redirect = "http://localhost/Watermark/dropbox";
 
             Assert.Equal("abc", dropbox.GetAccessToken("s1", redirect, new Uri(redirect + "#access_token=abc&token_type=bearer&state=s1")));
             Assert.Null(dropbox.GetAccessToken("s1", redirect, new Uri(redirect + "#error=access_denied&state=s1")));

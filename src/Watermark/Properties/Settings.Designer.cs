@@ -22,7 +22,7 @@ namespace Watermark.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("123 Watermark Session|*.wmk")]
+        [global::System.Configuration.DefaultSettingValueAttribute("Watermark Session|*.wmk")]
         public global::System.String SessionFileFilter {
             get {
                 return ((global::System.String)(this["SessionFileFilter"]));
@@ -31,7 +31,7 @@ namespace Watermark.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("%ProgramData%\\123 Watermark\\Templates")]
+        [global::System.Configuration.DefaultSettingValueAttribute("%ProgramData%\\Watermark\\Templates")]
         public global::System.String TemplatesLocation {
             get {
                 return ((global::System.String)(this["TemplatesLocation"]));
