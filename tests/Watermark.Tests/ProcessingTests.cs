@@ -93,6 +93,23 @@ namespace Watermark.Tests
             var grey = Render(overlay).GetPixel(190, 190);
             Assert.True(grey.R == grey.G && grey.G == grey.B && grey.R < 200);
 
+            using (var edge = new Bitmap(40, 40))
+            {
+                edge.SetResolution(96, 96);
+                using (var g = Graphics.FromImage(edge))
+                {
+                    g.Clear(Color.White);
+                    g.FillRectangle(Brushes.Black, 0, 0, 40, 20);
+                }
+
+                edge.Save(overlay.ImageSource);
+            }
+
+            overlay.ImageEmboss = true;
+            var embossed = Render(overlay);
+            Assert.True(IsNear(embossed.GetPixel(165, 160), 255, 255, 255));
+            Assert.True(Enumerable.Range(170, 10).Any(y => embossed.GetPixel(175, y).GetBrightness() < .5f));
+
             var qr = new Layer {Enabled = true, BarcodeContent = "https://example.org/qr", BarcodeSizePercent = 40, LayerPosition = LayerPosition.Top_Left};
             using (var corner = Render(qr, 400).Clone(new Rectangle(0, 0, 170, 170), PixelFormat.Format32bppArgb))
                 Assert.Equal("https://example.org/qr", new ZXing.BarcodeReader().Decode(corner)?.Text);
@@ -145,7 +162,9 @@ namespace Watermark.Tests
         public void PreviewRendersTheSelectedFileOrTheDefaultImage()
         {
             var file = SaveImage(Path.Combine(TempFolder(), "photo.png"), Color.Yellow, 120, 80);
-            var processor = new Processor(Logger, new Bitmap(30, 20), 1, Jpeg);
+            var defaultImage = new Bitmap(30, 20);
+            defaultImage.SetResolution(96, 96);
+            var processor = new Processor(Logger, defaultImage, 1, Jpeg);
             var session = new Session();
             session.AddFile(file);
             var border = new Layer {Enabled = true, BorderWidthPercent = 5};

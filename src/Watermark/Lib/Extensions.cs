@@ -179,9 +179,9 @@ namespace Watermark.Lib
 
                     byte* addr = pSrc + (y*(strideSrc + nOffsetSrc*4) + x*4);
 
-                    // Reads the alpha byte of the neighbourhood's centre pixel; a fully
-                    // transparent centre leaves the target untouched.
-                    if (skipTransparentPixels && addr[4 + strideSrc] == 0)
+                    // Reads the alpha byte of the neighbourhood's centre pixel (bytes run B, G,
+                    // R, A); a fully transparent centre leaves the target untouched.
+                    if (skipTransparentPixels && addr[7 + strideSrc] == 0)
                         continue;
 
                     // Only the top and bottom rows of the kernel are used; the middle row is

@@ -205,6 +205,7 @@ internal class Processor : IProcessor
             if (source == null) return;
 
             var preview = new Bitmap(source);
+            preview.SetResolution(source.HorizontalResolution, source.VerticalResolution);
             _layerProcessor.ProcessLayers(new Job(session, path, null), preview, true);
 
             lock (PreviewImageSync)
