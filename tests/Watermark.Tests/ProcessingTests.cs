@@ -108,7 +108,7 @@ namespace Watermark.Tests
             overlay.ImageEmboss = true;
             var embossed = Render(overlay);
             Assert.True(IsNear(embossed.GetPixel(165, 160), 255, 255, 255));
-            Assert.True(Enumerable.Range(170, 10).Any(y => embossed.GetPixel(175, y).GetBrightness() < .5f));
+            Assert.Contains(Enumerable.Range(170, 10), y => embossed.GetPixel(175, y).GetBrightness() < .5f);
 
             var qr = new Layer {Enabled = true, BarcodeContent = "https://example.org/qr", BarcodeSizePercent = 40, LayerPosition = LayerPosition.Top_Left};
             using (var corner = Render(qr, 400).Clone(new Rectangle(0, 0, 170, 170), PixelFormat.Format32bppArgb))
