@@ -465,55 +465,31 @@ internal class Processor : IProcessor
 
     private Image CreateProfileImage(Job request, Profile profile, Image original, Image watermarkImage)
     {
-        Image profileImage = null;
-        if (profile.ResizeEnable)
+        if (!profile.ResizeEnable)
         {
-            if (profile.ResizeBeforeWatermark)
-            {
-                using (Image image = (Image)original.Clone())
-                {
-                    if (profile.ResizePreserveAspect)
-                    {
-                        if (profile.ResizeFormatWidth < profile.ResizeFormatHeight)
-                        {
-                            profileImage = image.CreateNewResizedImage(profile.ResizeFormatWidth, null);
-                        }
-                        else
-                        {
-                            profileImage = image.CreateNewResizedImage(null, profile.ResizeFormatHeight);
-                        }
-                    }
-                    else
-                    {
-                        profileImage = image.CreateNewResizedImage(profile.ResizeFormatWidth, profile.ResizeFormatHeight);
-                    }
-                }
-                _layerProcessor.ProcessLayers(request, profileImage, false);
-            }
-            else
-            {
-                if (profile.ResizePreserveAspect)
-                {
-                    if (profile.ResizeFormatWidth < profile.ResizeFormatHeight)
-                    {
-                        profileImage = watermarkImage.CreateNewResizedImage(profile.ResizeFormatWidth, null);
-                    }
-                    else
-                    {
-                        profileImage = watermarkImage.CreateNewResizedImage(null, profile.ResizeFormatHeight);
-                    }
-                }
-                else
-                {
-                    profileImage = watermarkImage.CreateNewResizedImage(profile.ResizeFormatWidth, profile.ResizeFormatHeight);
-                }
-            }
+            return (Image)watermarkImage.Clone();
         }
-        else
+
+        // Resizing before watermarking draws the layers again on the resized original.
+        Image profileImage = ResizeForProfile(profile.ResizeBeforeWatermark ? original : watermarkImage, profile);
+        if (profile.ResizeBeforeWatermark)
         {
-            profileImage = (Image)watermarkImage.Clone();
+            _layerProcessor.ProcessLayers(request, profileImage, false);
         }
         return profileImage;
+    }
+
+    private static Bitmap ResizeForProfile(Image image, Profile profile)
+    {
+        if (!profile.ResizePreserveAspect)
+        {
+            return image.CreateNewResizedImage(profile.ResizeFormatWidth, profile.ResizeFormatHeight);
+        }
+
+        // With the aspect kept, only the smaller of the two sizes given is applied.
+        return profile.ResizeFormatWidth < profile.ResizeFormatHeight
+            ? image.CreateNewResizedImage(profile.ResizeFormatWidth, null)
+            : image.CreateNewResizedImage(null, profile.ResizeFormatHeight);
     }
 
     private void ApplyImageFormatSettings(Profile profile, Image image)
