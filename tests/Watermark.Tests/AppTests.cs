@@ -7,6 +7,7 @@ using System.Threading;
 using log4net;
 using Watermark.Models;
 using Watermark.Properties;
+using Watermark.UploadProviders;
 using Xunit;
 
 namespace Watermark.Tests
@@ -38,7 +39,17 @@ namespace Watermark.Tests
             Assert.False(app.SessionDirty);
             Assert.Equal(WApp.AppName + " - " + I8n.Strings.NewFilename, app.AppTitle);
 
-            app.CurrentSession.Layers.Add(new Layer {Name = "Mine", TextWatermarkText = "(c) me"});
+            var session = app.CurrentSession;
+            session.AddFile(@"C:\images\a.jpg");
+            session.AddFolder(@"C:\images\batch");
+            var layer = new Layer {Name = "Mine", TextWatermarkText = "(c) me", LayerPosition = LayerPosition.Top_Centre, TextStyle = TextStyle.Embossed};
+            layer.TextColour.Colour = Color.FromArgb(200, 10, 20, 30);
+            session.Layers.Add(layer);
+            var profile = new Profile {Name = "Web", FileDestination = @"C:\out", ImageFormatOutputFormat = Guid.NewGuid()};
+            var provider = UploadProvider.Providers.First();
+            profile.UploadProviderCredentials.Add(new UploadProviderCredential(provider)
+                {Token = "token", Enabled = true, UploadDestination = new UploadMetadata {Path = "/Photos", Name = "Photos", IsFolder = true}});
+            session.Profiles.Add(profile);
             Assert.True(app.SessionDirty);
             Assert.EndsWith("*", app.AppTitle);
 
@@ -50,7 +61,21 @@ namespace Watermark.Tests
             app.NewSession();
             Assert.Empty(app.CurrentSession.Layers);
             app.LoadSession(path);
-            Assert.Equal("(c) me", app.CurrentSession.Layers.Single().TextWatermarkText);
+            var loaded = app.CurrentSession;
+            Assert.Equal(session.SessionGuid, loaded.SessionGuid);
+            Assert.Equal(new[] {ImageSourceType.File, ImageSourceType.Folder}, loaded.ImageSources.Select(s => s.ImageSourceType).ToArray());
+            Assert.Equal(@"C:\images\batch", loaded.ImageSources[1].SourceLocation);
+            var loadedLayer = loaded.Layers.Single();
+            Assert.Equal("(c) me", loadedLayer.TextWatermarkText);
+            Assert.Equal(LayerPosition.Top_Centre, loadedLayer.LayerPosition);
+            Assert.Equal(TextStyle.Embossed, loadedLayer.TextStyle);
+            Assert.Equal(layer.TextColour.Colour.ToArgb(), loadedLayer.TextColour.Colour.ToArgb());
+            var loadedProfile = loaded.Profiles.Single();
+            Assert.Equal(profile.ImageFormatOutputFormat, loadedProfile.ImageFormatOutputFormat);
+            var credential = loadedProfile.GetCredential(provider);
+            Assert.Equal("token", credential.Token);
+            Assert.Equal("/Photos", credential.UploadDestination.Path);
+            Assert.Same(provider, credential.Provider);
             Assert.Equal(path, app.CurrentSessionPath);
             Assert.False(app.SessionDirty);
             Assert.Throws<Exception>(() => app.LoadSession(Path.Combine(folder, "missing.wmk")));

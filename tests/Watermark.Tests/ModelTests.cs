@@ -12,39 +12,27 @@ namespace Watermark.Tests
     public class ModelTests
     {
         [Fact]
-        public void SessionSurvivesSaveAndLoad()
+        public void CopiedLayersAndProfilesAreIndependent()
         {
-            var session = new Session();
-            session.AddFile(@"C:\images\a.jpg");
-            session.AddFolder(@"C:\images\batch");
-            var layer = new Layer {Name = "Copyright", TextWatermarkText = "(c) me", LayerPosition = LayerPosition.Top_Centre, TextStyle = TextStyle.Embossed};
-            layer.TextColour.Colour = Color.FromArgb(200, 10, 20, 30);
-            session.Layers.Add(layer);
-            var profile = new Profile {Name = "Web", FileDestination = @"C:\out", ImageFormatOutputFormat = Guid.NewGuid()};
-            var provider = UploadProvider.Providers.First();
-            profile.UploadProviderCredentials.Add(new UploadProviderCredential(provider)
-                {Token = "token", Enabled = true, UploadDestination = new UploadMetadata {Path = "/Photos", Name = "Photos", IsFolder = true}});
-            session.Profiles.Add(profile);
+            var layer = new Layer();
+            layer.TextColour.Colour = Color.Blue;
+            var profile = new Profile();
+            profile.UploadProviderCredentials.Add(new UploadProviderCredential(UploadProvider.Providers.First()) {Token = "token"});
+            var raised = 0;
+            layer.PropertyChanged += (s, a) => raised++;
+            profile.PropertyChanged += (s, a) => raised++;
 
-            var stream = new MemoryStream();
-            new SessionSerialiser().Serialise(session, stream);
-            stream.Position = 0;
-            var loaded = new SessionSerialiser().Deserialise(stream);
+            var layerCopy = layer.Clone();
+            var profileCopy = profile.Clone();
+            layerCopy.TextColour.Colour = Color.Red;
+            layerCopy.Name = "Copy";
+            profileCopy.UploadProviderCredentials[0].Enabled = true;
+            profileCopy.Name = "Copy";
 
-            Assert.Equal(session.SessionGuid, loaded.SessionGuid);
-            Assert.Equal(new[] {ImageSourceType.File, ImageSourceType.Folder}, loaded.ImageSources.Select(s => s.ImageSourceType).ToArray());
-            Assert.Equal(@"C:\images\batch", loaded.ImageSources[1].SourceLocation);
-            var loadedLayer = loaded.Layers.Single();
-            Assert.Equal("(c) me", loadedLayer.TextWatermarkText);
-            Assert.Equal(LayerPosition.Top_Centre, loadedLayer.LayerPosition);
-            Assert.Equal(TextStyle.Embossed, loadedLayer.TextStyle);
-            Assert.Equal(layer.TextColour.Colour.ToArgb(), loadedLayer.TextColour.Colour.ToArgb());
-            var loadedProfile = loaded.Profiles.Single();
-            Assert.Equal(profile.ImageFormatOutputFormat, loadedProfile.ImageFormatOutputFormat);
-            var credential = loadedProfile.UploadProviderCredentials.Single();
-            Assert.Equal("token", credential.Token);
-            Assert.Equal("/Photos", credential.UploadDestination.Path);
-            Assert.Same(provider, credential.Provider);
+            Assert.Equal(Color.Blue, layer.TextColour.Colour);
+            Assert.False(profile.UploadProviderCredentials[0].Enabled);
+            Assert.Equal("token", profileCopy.UploadProviderCredentials[0].Token);
+            Assert.Equal(0, raised);
         }
 
         [Fact]

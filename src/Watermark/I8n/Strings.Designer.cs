@@ -946,7 +946,7 @@ namespace Watermark.I8n {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to You have unsaved changes. Are you sure you want to discard these changes?.
+        ///   Looks up a localized string similar to You have unsaved changes. Do you want to save them first?.
         /// </summary>
         internal static string PromptUnsavedChangeSession {
             get {

@@ -324,11 +324,16 @@ namespace Watermark.Models
         /// <returns></returns>
         public virtual Layer Clone()
         {
-            // MemberwiseClone copies every field as it is. Value settings and strings are
-            // independent afterwards, but the ColourWrapper objects and the PropertyChanged
-            // delegate are the same ones the source holds, so the copy starts with the source's
-            // subscribers and shares its colours.
-            return (Layer) MemberwiseClone();
+            // MemberwiseClone copies every field as it is. The copy then drops the source's
+            // subscribers and gets its own ColourWrapper objects with the same colours.
+            var layer = (Layer) MemberwiseClone();
+            layer.PropertyChanged = null;
+            layer.TransparencyColour = new ColourWrapper {Colour = TransparencyColour.Colour};
+            layer.BorderColour = new ColourWrapper {Colour = BorderColour.Colour};
+            layer.CrossColour = new ColourWrapper {Colour = CrossColour.Colour};
+            layer.TextColour = new ColourWrapper {Colour = TextColour.Colour};
+            layer.TextBorderColour = new ColourWrapper {Colour = TextBorderColour.Colour};
+            return layer;
         }
 
         #region Protected Functions

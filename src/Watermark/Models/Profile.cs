@@ -362,14 +362,21 @@ namespace Watermark.Models
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
-        /// MemberwiseClone makes a shallow copy, so value settings are copied but the clone shares
-        /// the same UploadProviderCredentials list instance. Credential edits made through one
-        /// profile are therefore seen by the other. The PropertyChanged field is copied too, so the
-        /// clone starts with the same subscribers.
+        /// MemberwiseClone copies the value settings. The clone then drops the source's
+        /// subscribers and gets its own UploadProviderCredentials list with a copy of each
+        /// credential, so credential edits made through one profile are not seen by the other.
         /// </summary>
         public virtual Profile Clone()
         {
-            return (Profile) MemberwiseClone();
+            var profile = (Profile) MemberwiseClone();
+            profile.PropertyChanged = null;
+            profile.UploadProviderCredentials = new BindingList<UploadProviders.UploadProviderCredential>(
+                UploadProviderCredentials.Select(c => new UploadProviders.UploadProviderCredential
+                {
+                    ProviderGuid = c.ProviderGuid, Token = c.Token, Enabled = c.Enabled,
+                    HasConnected = c.HasConnected, UploadDestination = c.UploadDestination, Uri = c.Uri
+                }).ToList());
+            return profile;
         }
 
         /// <summary>

@@ -352,9 +352,11 @@ ZXing.Net";
             }
 
             // Runs after the stream is closed and the loaded session is current, calling
-            // RefreshProviders on each of its profiles.
+            // RefreshProviders on each of its profiles. The changes that raises are no user edit,
+            // so the loaded session still starts clean.
             foreach (var profile in CurrentSession.Profiles)
                 profile.RefreshProviders();
+            SessionDirty = false;
         }
 
         /// <summary>
@@ -552,8 +554,8 @@ ZXing.Net";
 
             foreach (var layer in template.Session.Layers)
             {
-                // Clone copies shallowly, so reference members such as the colour wrappers are the
-                // same objects the template layer holds.
+                // Clone gives the copy its own colour wrappers, so editing it leaves the template
+                // layer as it is.
                 var clone = layer.Clone();
 
                 // Preserved content only replaces content the template layer already has. A

@@ -688,13 +688,15 @@ namespace Watermark.Views
 
         /// <summary>
         /// Prepares a fresh session: embedded colour information is switched on, and one default
-        /// layer and one default profile are appended.
+        /// layer and one default profile are appended. The defaults are no user edit, so the
+        /// session stays clean.
         /// </summary>
         void CreateSessionDefaults()
         {
             WApp.CurrentSession.UseEmbeddedColourInformation = true;
             CreateDefaultLayer();
             CreateDefaultProfile();
+            WApp.SessionDirty = false;
         }
 
         /// <summary>
@@ -1105,7 +1107,6 @@ namespace Watermark.Views
             }
             else
             {
-                Settings.Default.Geometry_MainWindow = WindowPlacement.Save(this);
                 System.Windows.Forms.Application.Exit();
             }
             
@@ -1227,6 +1228,7 @@ namespace Watermark.Views
         private void wndMain_Loaded(object sender, RoutedEventArgs e)
         {
             InitDialogs();
+            SelectDefaults();
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
@@ -24,7 +25,8 @@ namespace Watermark.WPF
     }
 
     /// <summary>
-    /// Checks the button whose parameter names the bound enum value, and sets that value when it is checked.
+    /// Checks the button whose parameter names the bound enum value (or True/False for a flag), and
+    /// sets that value when it is checked; an unchecked button writes nothing.
     /// </summary>
     public class EnumToBooleanConverter : IValueConverter
     {
@@ -35,23 +37,7 @@ namespace Watermark.WPF
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return true.Equals(value) ? Enum.Parse(targetType, (string) parameter) : Binding.DoNothing;
-        }
-    }
-
-    /// <summary>
-    /// Binds the second button of a pair to the negation of a flag.
-    /// </summary>
-    public class InverseBooleanConverter : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return !(bool) value;
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return !(bool) value;
+            return true.Equals(value) ? TypeDescriptor.GetConverter(targetType).ConvertFromString((string) parameter) : Binding.DoNothing;
         }
     }
 }
