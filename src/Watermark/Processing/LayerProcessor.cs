@@ -260,9 +260,10 @@ namespace Watermark.Processing
 		{
 			if (!layer.ImageSource.IsFileAvailable())
 			{
-				// When the overlay file is missing, the preview cache is cleared so a later valid
-				// file is loaded fresh.
-				_cachedImage.Reset();
+				// When the overlay file is missing, a preview clears the preview cache so a later
+				// valid file is loaded fresh. Final renders never touch the cache the preview uses.
+				if (isPreview)
+					_cachedImage.Reset();
 				return;
 			}
 

@@ -62,6 +62,9 @@ internal class CachedImage
                 return null;
             }
 
+            // The old cached bitmap is disposed before it is replaced, as Reset does.
+            _cacheImage?.Dispose();
+
             // Previews wider than 2048 pixels are scaled down to 2048 and the full-size clone is
             // disposed, so a 4000-pixel-wide photo is held at half size.
             if (!highQuality && cloned.Width > 2048)
@@ -72,7 +75,6 @@ internal class CachedImage
             }
             else
             {
-                // The old cached bitmap is replaced without being disposed.
                 _cacheImage = cloned;
             }
 

@@ -465,31 +465,55 @@ internal class Processor : IProcessor
 
     private Image CreateProfileImage(Job request, Profile profile, Image original, Image watermarkImage)
     {
-        if (!profile.ResizeEnable)
+        Image profileImage = null;
+        if (profile.ResizeEnable)
         {
-            return (Image)watermarkImage.Clone();
+            if (profile.ResizeBeforeWatermark)
+            {
+                using (Image image = (Image)original.Clone())
+                {
+                    if (profile.ResizePreserveAspect)
+                    {
+                        if (profile.ResizeFormatWidth < profile.ResizeFormatHeight)
+                        {
+                            profileImage = image.CreateNewResizedImage(profile.ResizeFormatWidth, null);
+                        }
+                        else
+                        {
+                            profileImage = image.CreateNewResizedImage(null, profile.ResizeFormatHeight);
+                        }
+                    }
+                    else
+                    {
+                        profileImage = image.CreateNewResizedImage(profile.ResizeFormatWidth, profile.ResizeFormatHeight);
+                    }
+                }
+                _layerProcessor.ProcessLayers(request, profileImage, false);
+            }
+            else
+            {
+                if (profile.ResizePreserveAspect)
+                {
+                    if (profile.ResizeFormatWidth < profile.ResizeFormatHeight)
+                    {
+                        profileImage = watermarkImage.CreateNewResizedImage(profile.ResizeFormatWidth, null);
+                    }
+                    else
+                    {
+                        profileImage = watermarkImage.CreateNewResizedImage(null, profile.ResizeFormatHeight);
+                    }
+                }
+                else
+                {
+                    profileImage = watermarkImage.CreateNewResizedImage(profile.ResizeFormatWidth, profile.ResizeFormatHeight);
+                }
+            }
         }
-
-        // Resizing before watermarking draws the layers again on the resized original.
-        Image profileImage = ResizeForProfile(profile.ResizeBeforeWatermark ? original : watermarkImage, profile);
-        if (profile.ResizeBeforeWatermark)
+        else
         {
-            _layerProcessor.ProcessLayers(request, profileImage, false);
+            profileImage = (Image)watermarkImage.Clone();
         }
         return profileImage;
-    }
-
-    private static Bitmap ResizeForProfile(Image image, Profile profile)
-    {
-        if (!profile.ResizePreserveAspect)
-        {
-            return image.CreateNewResizedImage(profile.ResizeFormatWidth, profile.ResizeFormatHeight);
-        }
-
-        // With the aspect kept, only the smaller of the two sizes given is applied.
-        return profile.ResizeFormatWidth < profile.ResizeFormatHeight
-            ? image.CreateNewResizedImage(profile.ResizeFormatWidth, null)
-            : image.CreateNewResizedImage(null, profile.ResizeFormatHeight);
     }
 
     private void ApplyImageFormatSettings(Profile profile, Image image)

@@ -560,11 +560,12 @@ namespace Watermark.Views
 
         /// <summary>
         /// Regenerates the preview for the current session and the selected image source. It is
-        /// dispatched because it is also triggered from model and licensing events.
+        /// queued on the window's dispatcher because it is also triggered from model and licensing
+        /// events, and a worker that advances a text counter during a run must not wait for it.
         /// </summary>
         private void WApp_PreviewRequestEvent(object sender, EventArgs e)
         {
-            this.Dispatch(() => WApp.Processor.GeneratePreview(WApp.CurrentSession, CurrentImageSource));
+            Dispatcher.BeginInvoke(new Action(() => WApp.Processor.GeneratePreview(WApp.CurrentSession, CurrentImageSource)));
         }
 
         /// <summary>

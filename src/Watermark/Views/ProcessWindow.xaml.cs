@@ -139,11 +139,11 @@ namespace Watermark.Views
 
         private void _processor_ProcessInfo_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // Updates that arrive after the window is hidden or closed are dropped.
-            if (Visibility != Visibility.Visible) return;
-
             this.Dispatch(() =>
             {
+                // Updates that arrive after the window is hidden or closed are dropped.
+                if (Visibility != Visibility.Visible) return;
+
                 pbMain.Maximum = _processor.ProcessInfo.TotalToProcess;
                 pbMain.Value = _processor.ProcessInfo.Processed;
                 lblProgressCount.Content = _processor.ProcessInfo.ProgressString;
@@ -182,9 +182,9 @@ namespace Watermark.Views
         {
             // The completion event can arrive on a worker thread, so the UI changes are
             // dispatched.
-            if (Visibility != Visibility.Visible) return;
             this.Dispatch(() =>
             {
+                if (Visibility != Visibility.Visible) return;
                 if (_errored)
                 {
                     MessageBox.Show(Strings.PromptProcessError, Strings.Error, MessageBoxButton.OK, MessageBoxImage.Error);
@@ -215,10 +215,9 @@ namespace Watermark.Views
 
         private void Log(string str, bool error = false)
         {
-            if (Visibility != Visibility.Visible) return;
-            
             this.Dispatch(() =>
             {
+                if (Visibility != Visibility.Visible) return;
                 var log = $"{DateTime.Now} {str}\r\n";
                 if (error)
                 {
