@@ -100,6 +100,7 @@ namespace Microsoft.OneDrive.Sdk
         {
             return Task.Run(() =>
             {
+                Directory.CreateDirectory(OneDriveClient.DriveFolder);
                 var page = new ChildrenCollectionPage();
                 page.AddRange(new DirectoryInfo(LocalPath).GetFileSystemInfos().Select(i => ToItem(_path, i)));
                 return page;

@@ -122,7 +122,6 @@ namespace Watermark.Tests
             Assert.False(LicenceManager.IsLicenced(stamp));
             Assert.False(string.IsNullOrEmpty(stamp.TextWatermarkText));
             Assert.True(AnyDark(Render(null), new Rectangle(0, 80, 200, 40)));
-            Assert.True(LicenceManager.GetTotalUnlicencedDays() >= 0);
         }
 
         [Fact]

@@ -6,8 +6,8 @@ using log4net;
 using RestSharp;
 using Watermark.Models;
 
-namespace Watermark.Lib
-{
+namespace Watermark.Lib;
+
 public delegate void UpdateNotificationHandler(object sender, UpdateNotification notification);
 
 /// <summary>
@@ -147,5 +147,4 @@ public class UpdateCheckService : IUpdateCheckService
 			handler(this, e);
 		}
 	}
-}
 }

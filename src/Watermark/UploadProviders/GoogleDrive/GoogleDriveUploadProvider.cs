@@ -260,9 +260,9 @@ namespace Watermark.UploadProviders.GoogleDrive
 					ApplicationName = WApp.AppName,
 				});
 			}
-			else if (!expired)
+			else if (expired)
 			{
-				// Refreshes while the token is still valid; an expired token is left as it is.
+				// An expired token is refreshed; a token that is still valid is kept.
 				await (_client.HttpClientInitializer as UserCredential).RefreshTokenAsync(System.Threading.CancellationToken.None);
 			}
 		}
