@@ -72,7 +72,7 @@ internal static class Extensions {
 
     public static void ApplyColorMatrix(this Image image) {
         using (var graphics = Graphics.FromImage(image)) {
-            ImageAttributes imageAttributes = new ImageAttributes();
+            using ImageAttributes imageAttributes = new ImageAttributes();
             imageAttributes.SetColorMatrix(ColorMatrixHelper.DefaultMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
             graphics.CompositingMode = CompositingMode.SourceCopy;
             graphics.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height), 0, 0, image.Width, image.Height, GraphicsUnit.Pixel, imageAttributes);
@@ -115,7 +115,7 @@ internal static class Extensions {
 
                 byte* ptrPixelOverlay = ptrFirstPixelOverlay + (y * (overlayBmStride + overlayDifferenceInStride * 4) + x * 4);
 
-                if (watermarkIsLightArea && ptrPixelOverlay[4 + overlayBmStride] == 0) {
+                if (watermarkIsLightArea && ptrPixelOverlay[7 + overlayBmStride] == 0) {
                     continue;
                 }
 
@@ -133,7 +133,7 @@ internal static class Extensions {
                 newValueForPixel += (int)Math.Round(reduceBrightness * 2.55);
                 newValueForPixel -= (int)Math.Round(newValueForPixel * ((100L - reduceContrast) / 100d));
 
-                byte* ptrMarkPixel = ptrFirstPixelOfImage + (int)(multiY * (imgBmStride + imgDifferenceInStride * 4) + multiX * 4f);
+                byte* ptrMarkPixel = ptrFirstPixelOfImage + ((int)multiY * (imgBmStride + imgDifferenceInStride * 4) + (int)multiX * 4);
 
                 int r = ptrMarkPixel[4] - newValueForPixel;
                 int g = ptrMarkPixel[5] - newValueForPixel;

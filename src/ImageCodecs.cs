@@ -97,7 +97,7 @@ internal static class ImageCodecs
         {
             throw new Exception(string.Format(Module1.ar<string>(1340007423u), file.Extension));
         }
-        EncoderParameters parameters = ImageCodecs.CreateEncoderParameters(quality);
+        using EncoderParameters parameters = ImageCodecs.CreateEncoderParameters(quality);
         image.Save(path, codec, parameters);
     }
 

@@ -38,6 +38,7 @@ internal class ImageLoader
         if (bitmap == null)
             return null;
 
+        if (_preview != null) _preview.Dispose();
         if (whichside || bitmap.Width <= 2048)
         {
             _preview = bitmap;

@@ -53,14 +53,14 @@ internal class WatermarkRenderer : WatermarkContext //Process Image
                     {@"FILE_DIR", new Tuple<string, int, Type>(ResourceStrings.LocalizedFileModifiedDate, 3, typeof (FileMetadataDirectory))},
                     {@"FILE_ABSOLUTE", new Tuple<string, int, Type>(ResourceStrings.LocalizedText051, 2, typeof (FileMetadataDirectory))},
                     //EXIF data
-                    {@"EXIF_MODEL", new Tuple<string, int, Type>(ResourceStrings.LocalizedText021, 269, typeof (ExifDirectoryBase))},
-                    {@"EXIF_MAKE", new Tuple<string, int, Type>(ResourceStrings.LocalizedText012, 315, typeof (ExifDirectoryBase))},
+                    {@"EXIF_MODEL", new Tuple<string, int, Type>(ResourceStrings.LocalizedText021, 272, typeof (ExifDirectoryBase))},
+                    {@"EXIF_MAKE", new Tuple<string, int, Type>(ResourceStrings.LocalizedText012, 271, typeof (ExifDirectoryBase))},
                     {@"EXIF_SENSING_METHOD", new Tuple<string, int, Type>(ResourceStrings.LocalizedText015, 42032, typeof (ExifDirectoryBase))},
-                    {@"EXIF_ISO", new Tuple<string, int, Type>(ResourceStrings.LocalizedText016, 42033, typeof (ExifDirectoryBase))},
-                    {@"EXIF_EXPOSURE_PROGRAM", new Tuple<string, int, Type>(ResourceStrings.LocalizedText019, 33432, typeof (ExifDirectoryBase))},
-                    {@"EXIF_EXPOSURE_MODE", new Tuple<string, int, Type>(ResourceStrings.LocalizedText027, 306, typeof (ExifDirectoryBase))},
-                    {@"EXIF_METERING_MODE", new Tuple<string, int, Type>(ResourceStrings.LocalizedText039, 36867, typeof (ExifDirectoryBase))},
-                    {@"EXIF_FOCAL_LENGTH", new Tuple<string, int, Type>(ResourceStrings.LocalizedText040, 18246, typeof (ExifDirectoryBase))},
+                    {@"EXIF_ISO", new Tuple<string, int, Type>(ResourceStrings.LocalizedText016, 34855, typeof (ExifDirectoryBase))},
+                    {@"EXIF_EXPOSURE_PROGRAM", new Tuple<string, int, Type>(ResourceStrings.LocalizedText019, 34850, typeof (ExifDirectoryBase))},
+                    {@"EXIF_EXPOSURE_MODE", new Tuple<string, int, Type>(ResourceStrings.LocalizedText027, 41986, typeof (ExifDirectoryBase))},
+                    {@"EXIF_METERING_MODE", new Tuple<string, int, Type>(ResourceStrings.LocalizedText039, 37383, typeof (ExifDirectoryBase))},
+                    {@"EXIF_FOCAL_LENGTH", new Tuple<string, int, Type>(ResourceStrings.LocalizedText040, 37386, typeof (ExifDirectoryBase))},
                     {@"EXIF_MAX_APERTURE", new Tuple<string, int, Type>(ResourceStrings.LocalizedUserComment, 37510, typeof (ExifDirectoryBase))},
                     {@"EXIF_APERTURE", new Tuple<string, int, Type>(ResourceStrings.LocalizedText031, 256, typeof (ExifDirectoryBase))},
                     {@"EXIF_FNUMBER", new Tuple<string, int, Type>(ResourceStrings.LocalizedText029, 257, typeof (ExifDirectoryBase))},
@@ -177,7 +177,8 @@ internal class WatermarkRenderer : WatermarkContext //Process Image
             return;
         }
 
-        using (var font = new Font(new FontFamily(layer.TextFont), fontSize, fontStyle,
+        using (var fontFamily = new FontFamily(layer.TextFont))
+        using (var font = new Font(fontFamily, fontSize, fontStyle,
                                    layer.TextSizePercentageOfImage ? GraphicsUnit.Pixel : GraphicsUnit.Point))
         using (var graphics = Graphics.FromImage(image))
         {
@@ -222,7 +223,8 @@ internal class WatermarkRenderer : WatermarkContext //Process Image
 
                         using (var path = new GraphicsPath())
                         {
-                            path.AddString(text, font.FontFamily, (int)font.Style, font.Size, origin, new StringFormat { Alignment = alignment });
+                            //AddString takes pixels, so points are converted at the image's resolution as MeasureString does
+                            path.AddString(text, font.FontFamily, (int)font.Style, font.Unit == GraphicsUnit.Point ? font.Size * graphics.DpiY / 72 : font.Size, origin, new StringFormat { Alignment = alignment });
 
                             graphics.FillPath(brush, path);
 
@@ -346,7 +348,10 @@ internal class WatermarkRenderer : WatermarkContext //Process Image
             var isLandscape = imageSize.Width > imageSize.Height;
             var targetSize = (int)(maxDimension / 100d * layer.ImageSizePercent);
 
+            //A final render's loaded bitmap is disposed once resized; a preview's stays with the loader
+            var loaded = bitmap;
             bitmap = isLandscape ? bitmap.ResizeImage(targetSize, null) : bitmap.ResizeImage(null, targetSize);
+            if (!preview) loaded.Dispose();
 
             var bounds = GetLayerBounds(layer, bitmap.Size, image.Size);
 
@@ -367,7 +372,7 @@ internal class WatermarkRenderer : WatermarkContext //Process Image
                 var matrix = layer.ImageConvertToGreyscale ? ColorMatrixHelper.DefaultMatrix : new ColorMatrix();
                 matrix.Matrix33 = layer.TransparencyFloat;
 
-                var attributes = new ImageAttributes();
+                using var attributes = new ImageAttributes();
                 attributes.SetColorMatrix(matrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
 
                 if (layer.TransparencyCustom)
@@ -423,7 +428,7 @@ internal class WatermarkRenderer : WatermarkContext //Process Image
 
                 matrix.Matrix33 = layer.TransparencyFloat;
 
-                var attributes = new ImageAttributes();
+                using var attributes = new ImageAttributes();
                 attributes.SetColorMatrix(matrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
 
                 RepeatLayer(layer, image.Size, Rectangle.Round(bounds), barcodeSize,
@@ -529,7 +534,8 @@ internal class WatermarkRenderer : WatermarkContext //Process Image
 
         var tagMap = GetMetadataTagMap();
 
-        foreach (var tag in tagMap)
+        //Longer tags first, so EXIF_FLASH is not replaced inside EXIF_FLASH_STROBE
+        foreach (var tag in tagMap.OrderByDescending(t => t.Key.Length))
         {
             //Do replacements by looking into tags and applying Directory and Type if specified.
             if (!text.Contains(tag.Key))

@@ -60,7 +60,9 @@ namespace Watermark.Tests
 
             app.NewSession();
             Assert.Empty(app.CurrentSession.Layers);
-            app.LoadSession(path);
+            // Another program reading the file lets it be read only.
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                app.LoadSession(path);
             var loaded = app.CurrentSession;
             Assert.Equal(session.SessionGuid, loaded.SessionGuid);
             Assert.Equal(new[] {ImageSourceType.File, ImageSourceType.Folder}, loaded.ImageSources.Select(s => s.ImageSourceType).ToArray());

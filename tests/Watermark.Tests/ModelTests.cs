@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -66,11 +67,14 @@ namespace Watermark.Tests
         public void SessionKeepsOneSourcePerTypeAndPath()
         {
             var session = new Session();
+            var changed = new List<string>();
+            session.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
             session.AddFile("x");
             session.AddFile("x");
             session.AddFolder("x");
             session.AddFolder("x");
             Assert.Equal(2, session.ImageSources.Count);
+            Assert.Equal(new[] {"ImageSources"}, changed.Distinct());
         }
 
         [Fact]

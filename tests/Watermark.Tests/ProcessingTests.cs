@@ -83,6 +83,10 @@ namespace Watermark.Tests
             var written = Render(text);
             Assert.True(AnyDark(written, new Rectangle(0, 0, 100, 40)));
             Assert.False(AnyDark(written, new Rectangle(0, 150, 200, 50)));
+            // 22.5 points at 96 dpi are the same 30 px as 15 percent of 200 px.
+            text.TextSizePercentageOfImage = false;
+            text.TextSizeUnits = 22.5f;
+            Assert.True(SamePixels(written, Render(text)));
 
             var folder = TempFolder();
             var overlay = new Layer {Enabled = true, ImageSource = SaveImage(Path.Combine(folder, "logo.png"), Color.Lime), ImageSizePercent = 25, LayerPosition = LayerPosition.Bottom_Right};
@@ -109,6 +113,16 @@ namespace Watermark.Tests
             var embossed = Render(overlay);
             Assert.True(IsNear(embossed.GetPixel(165, 160), 255, 255, 255));
             Assert.Contains(Enumerable.Range(170, 10), y => embossed.GetPixel(175, y).GetBrightness() < .5f);
+            using (var photo = new Bitmap(4096, 4200))
+            using (var mark = new Bitmap(5, 5))
+            {
+                photo.SetResolution(96, 96);
+                using (var g = Graphics.FromImage(photo)) g.Clear(Color.White);
+                using (var g = Graphics.FromImage(mark)) g.Clear(Color.Black);
+                // Low in a large photo the byte offset is past what a float holds exactly.
+                photo.TransparentEmboss(mark, new PointF(101, 4150), Matrices.EmbossConvMatrix, true, 50, 100);
+                Assert.Equal(new[] {102, 103, 104}, Enumerable.Range(95, 15).Where(x => photo.GetPixel(x, 4150).R < 255));
+            }
 
             var qr = new Layer {Enabled = true, BarcodeContent = "https://example.org/qr", BarcodeSizePercent = 40, LayerPosition = LayerPosition.Top_Left};
             using (var corner = Render(qr, 400).Clone(new Rectangle(0, 0, 170, 170), PixelFormat.Format32bppArgb))

@@ -115,7 +115,7 @@ namespace Watermark.Lib
         {
             using (Graphics gfx = Graphics.FromImage(image))
             {
-                var attributes = new ImageAttributes();
+                using var attributes = new ImageAttributes();
                 attributes.SetColorMatrix(Matrices.GreyScaleMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
                 // SourceCopy writes the matrix output over the pixels instead of blending it with
                 // the image being redrawn onto itself.
@@ -214,7 +214,7 @@ namespace Watermark.Lib
                     nPixelTotal -= (int)Math.Round(nPixelTotal * ((100 - transparency) / (double)100));
 
                     // IMAGE
-                    byte* dPixel = p + ((int)(destY * (stride + nOffset * 4) + destX * 4));
+                    byte* dPixel = p + ((int)destY * (stride + nOffset * 4) + (int)destX * 4);
 
                     // Subtracting darkens the target; each channel is clamped below because the
                     // intensity can exceed the channel value.

@@ -36,7 +36,7 @@ namespace Watermark.Models
             // Layers or Profiles raises one change on assignment, but its later edits are not
             // forwarded.
             ImageSources = new BindingList<ImageSource>();
-            ImageSources.ListChanged += (s, e) => OnPropertyChanged("Layers");
+            ImageSources.ListChanged += (s, e) => OnPropertyChanged("ImageSources");
             Layers = new BindingList<Layer>();
             Layers.ListChanged += (s, e) => OnPropertyChanged("Layers");
             Profiles = new BindingList<Profile>();

@@ -342,7 +342,7 @@ ZXing.Net";
             // any state is changed.
             if (!path.IsFileAvailable()) throw new Exception($"File '{path}' not found!");
 
-            using (var stream = new FileStream(path, FileMode.Open))
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
                 var sessionSerialiser = new SessionSerialiser();
                 // Assigning the deserialised session attaches the change handler and clears

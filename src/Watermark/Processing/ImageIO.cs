@@ -91,7 +91,7 @@ internal static class ImageIO
         // The format is chosen from the file extension only, and an unknown extension throws
         // before anything is written.
         ImageCodecInfo encoder = GetEncoder(outputFileInfo.Extension) ?? throw new Exception("Image format extension '" + outputFileInfo.Extension + "' is unknown or not supported!");
-        EncoderParameters eps = GetEncoderParameters(quality);
+        using EncoderParameters eps = GetEncoderParameters(quality);
 
         image.Save(path, encoder, eps);
     }

@@ -168,7 +168,8 @@ namespace Watermark.Processing
 			if (layer.TextItalic) style |= FontStyle.Italic;
 			if (layer.TextUnderline) style |= FontStyle.Underline;
 
-			using (var font = new Font(new FontFamily(layer.TextFont), fontSize, style, layer.TextSizePercentageOfImage ? GraphicsUnit.Pixel : GraphicsUnit.Point))
+			using (var fontFamily = new FontFamily(layer.TextFont))
+			using (var font = new Font(fontFamily, fontSize, style, layer.TextSizePercentageOfImage ? GraphicsUnit.Pixel : GraphicsUnit.Point))
 			{
 				using (var g = Graphics.FromImage(procImage))
 				{
@@ -215,7 +216,9 @@ namespace Watermark.Processing
 
 							using (var path = new GraphicsPath())
 							{
-								path.AddString(watermarkText, font.FontFamily, (int)font.Style, font.Size, givenPosition, new StringFormat { Alignment = alignment });
+								// AddString takes the em size in pixels, so a size in points is converted at
+								// the image's resolution, as MeasureString does for the box above.
+								path.AddString(watermarkText, font.FontFamily, (int)font.Style, font.Unit == GraphicsUnit.Point ? font.Size * g.DpiY / 72 : font.Size, givenPosition, new StringFormat { Alignment = alignment });
 
 								g.FillPath(brush, path);
 
@@ -282,10 +285,14 @@ namespace Watermark.Processing
 					// and as the second size argument otherwise.
 					var calcSize = (int)((maxSize / 100d) * layer.ImageSizePercent);
 
+					// A final render's freshly loaded bitmap is disposed once resized; a preview's
+					// stays with the cache.
+					var loaded = overlay;
 					if (!landscape)
 						overlay = overlay.CreateNewResizedImage(null, calcSize);
 					else
 						overlay = overlay.CreateNewResizedImage(calcSize);
+					if (!isPreview) loaded.Dispose();
 
 					var dest = CalculateDestination(layer, overlay.Size, procImage.Size);
 
@@ -307,7 +314,7 @@ namespace Watermark.Processing
 							// whole overlay.
 							colourMatrix.Matrix33 = layer.TransparencyFloat;
 
-							var attribs = new ImageAttributes();
+							using var attribs = new ImageAttributes();
 							attribs.SetColorMatrix(colourMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
 
 							// When enabled, one chosen colour of the overlay becomes fully
@@ -360,7 +367,7 @@ namespace Watermark.Processing
 				{
 					var colourMatrix = new ColorMatrix { Matrix33 = layer.TransparencyFloat };
 
-					var attribs = new ImageAttributes();
+					using var attribs = new ImageAttributes();
 					attribs.SetColorMatrix(colourMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
 
 					RepeatLayerAction(layer, procImage.Size, Rectangle.Round(dest), size, newDest =>
