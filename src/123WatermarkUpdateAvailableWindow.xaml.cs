@@ -21,7 +21,7 @@ public partial class UpdateNotificationWindow : Window
             null);
         FileHelper.OpenFile(
             string.Format(
-                "NORDALOR 개발 블로그에 새로 작성한 글을 소개하겠습니다\n\n{1} - ",
+                "{0}?ref=appupdate&appver={1}",
                 tag, Uri.EscapeUriString(AppInfo.AppProductVersion)));
     }
 }

@@ -238,7 +238,10 @@ public partial class MainApplication : Application
     {
         Logger.Info("Loading app language");
 
-        UserCulture = CultureInfo.CurrentCulture;
+        if (string.IsNullOrEmpty(Settings.Default.UserLocale))
+        {
+            UserCulture = CultureInfo.CurrentCulture;
+        }
         Thread.CurrentThread.CurrentCulture = UserCulture;
         Thread.CurrentThread.CurrentUICulture = UserCulture;
 

@@ -100,6 +100,11 @@ public partial class MainWindow2 : Window, INotifyPropertyChanged
                 return;
             }
 
+            while (Watermark.Properties.Settings.Default.UserRecentFiles.Count > Watermark.Properties.Settings.Default.RecentFileCount)
+            {
+                Watermark.Properties.Settings.Default.UserRecentFiles.RemoveAt(Watermark.Properties.Settings.Default.UserRecentFiles.Count - 1);
+            }
+
             // Add items
             foreach (string path in Watermark.Properties.Settings.Default.UserRecentFiles)
             {
@@ -108,11 +113,6 @@ public partial class MainWindow2 : Window, INotifyPropertyChanged
                 fileItem.Height = RecentFilesMenu.Height;
                 fileItem.Click += new RoutedEventHandler(OnRecentFileClick);
                 RecentFilesMenu.Items.Add(fileItem);
-            }
-
-            while (Watermark.Properties.Settings.Default.UserRecentFiles.Count > Watermark.Properties.Settings.Default.RecentFileCount)
-            {
-                Watermark.Properties.Settings.Default.UserRecentFiles.RemoveAt(Watermark.Properties.Settings.Default.UserRecentFiles.Count - 1);
             }
 
             MainApplication.SaveSettings();

@@ -16,23 +16,31 @@ public partial class MainWindow2
 
 	private void RefreshPreview()
 	{
-		IntPtr hBitmap = new Bitmap((System.Drawing.Image)WApp.Processor.PreviewImage.Clone()).GetHbitmap();
+		System.Drawing.Image clone = (System.Drawing.Image)WApp.Processor.PreviewImage.Clone();
+		Bitmap bitmap = new Bitmap(clone);
+		IntPtr hBitmap = bitmap.GetHbitmap();
+		clone.Dispose();
+		bitmap.Dispose();
 		BitmapSource bitmapSource = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
 		bitmapSource.Freeze();
 		NativeMethods.DeleteObject(hBitmap);
+		PreviewImage.Source = bitmapSource;
+		InfoTextBlock.Text = null;
+		if (CurrentImageSource == null)
+		{
+			return;
+		}
 		ImageSourceType imageSourceType = CurrentImageSource.ImageSourceType;
 		switch (imageSourceType)
 		{
-			case ImageSourceType.SingleImage:
-				PreviewImage.Source = bitmapSource;
-				InfoTextBlock.Text = null;
+			case ImageSourceType.Folder:
 				if (CurrentImageSource != null)
 				{
 					InfoTextBlock.Text = string.Format("{0} {1}{2}", CurrentImageSource.SourceLocation, CurrentImageSource.NumberOfItems, CurrentImageSource.NumberOfItems == 1 ? string.Empty : "S");
 				}
 
 				return;
-			case ImageSourceType.Folder:
+			case ImageSourceType.SingleImage:
 				FileInfo fileInfo = new FileInfo(CurrentImageSource.SourceLocation);
 				double num = fileInfo.Exists ? fileInfo.Length / 1024d / 1024d : -1d;
 				InfoTextBlock.Text = string.Format("{0} {1}", CurrentImageSource.SourceLocation,

@@ -208,7 +208,7 @@ public partial class MainWindow2 : Window, INotifyPropertyChanged
 		SetFilter(saveFileDialog, BuildFileFilter(ImageCodecs.Encoders, true));
 		SaveFileDialog saveFileDialog2 = saveFileDialog;
 		fileFilterContext.DefaultDescription = ImageCodecs.FindDescriptionByFormatId(Watermark.Properties.Settings.Default.DefaultProfileEncoder);
-		SetFilterIndex(saveFileDialog2, Array.FindIndex(SplitString(GetFilter(saveFileDialog2), new char[] { '|' }), fileFilterContext.MatchesDefault));
+		SetFilterIndex(saveFileDialog2, Array.FindIndex(SplitString(GetFilter(saveFileDialog2), new char[] { '|' }), fileFilterContext.MatchesDefault) / 2 + 1);
 		return saveFileDialog2;
 	}
 

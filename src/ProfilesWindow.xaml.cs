@@ -25,7 +25,7 @@ public partial class UploadWindow : Window
         Owner = owner;
         _watermarkLogic = watermarkLogic;
 
-        _watermarkLogic.ProcessInfo.ProcessingStarted += OnFileFailed;
+        _watermarkLogic.ProcessInfo.ErrorOccurred += OnFileFailed;
         _watermarkLogic.OnProcessingFile += OnProcessingCompleted;
         _watermarkLogic.OnProcessedFile += OnFileProcessed;
         _watermarkLogic.ProcessInfo.PropertyChanged += OnProgressChanged;
@@ -50,7 +50,7 @@ public partial class UploadWindow : Window
     {
         base.OnClosed(e);
 
-        _watermarkLogic.ProcessInfo.ProcessingStarted -= OnFileFailed;
+        _watermarkLogic.ProcessInfo.ErrorOccurred -= OnFileFailed;
         _watermarkLogic.OnProcessingFile -= OnProcessingCompleted;
         _watermarkLogic.OnProcessedFile -= OnFileProcessed;
         _watermarkLogic.ProcessInfo.PropertyChanged -= OnProgressChanged;
@@ -115,18 +115,24 @@ public partial class UploadWindow : Window
 
     private void OnProgressChanged(object sender, PropertyChangedEventArgs e)
     {
-        if (Visibility != Visibility.Visible)
-            return;
+        DispatcherHelper.RunOnDispatcher(this, () =>
+        {
+            if (Visibility != Visibility.Visible)
+                return;
 
-        DispatcherHelper.RunOnDispatcher(this, UpdateProgress);
+            UpdateProgress();
+        });
     }
 
     private void OnProcessingCompleted(object sender, EventArgs e)
     {
-        if (Visibility != Visibility.Visible)
-            return;
+        DispatcherHelper.RunOnDispatcher(this, () =>
+        {
+            if (Visibility != Visibility.Visible)
+                return;
 
-        DispatcherHelper.RunOnDispatcher(this, FinishProcessing);
+            FinishProcessing();
+        });
     }
 
     private void OnFileProcessed(object sender, FaultEventArgs e)
@@ -142,12 +148,12 @@ public partial class UploadWindow : Window
 
     private void CreateLogMessage(string text, bool isImportant)
     {
-        if (Visibility != Visibility.Visible)
-            return;
-
         DispatcherHelper.RunOnDispatcher(this, () =>
         {
-            var line = string.Format("{0:dd/MM/yy HH:mm:ss}: {1}", DateTime.Now, text);
+            if (Visibility != Visibility.Visible)
+                return;
+
+            var line = string.Format("{0:dd/MM/yy HH:mm:ss}: {1}\r\n", DateTime.Now, text);
 
             if (isImportant)
             {

@@ -35,7 +35,9 @@ public partial class UnicodeInputWindow : Window
 
     private void InsertHexButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!Regex.IsMatch(HexInputBox.Text, Module1.aq<string>(2689771327u)))
+        if (!Regex.IsMatch(HexInputBox.Text, Module1.aq<string>(2689771327u))
+            || !int.TryParse(HexInputBox.Text, NumberStyles.HexNumber, null, out int codePoint)
+            || codePoint > 0x10FFFF || (codePoint >= 0xD800 && codePoint <= 0xDFFF))
         {
             MessageBox.Show(ResourceStrings.LocalizedText079, ResourceStrings.LocalizedText091, MessageBoxButton.OK, MessageBoxImage.Hand);
             HexInputBox.SelectAll();
@@ -43,8 +45,9 @@ public partial class UnicodeInputWindow : Window
             return;
         }
         // The text is read as a hexadecimal code point, so 00A9 gives 169 and the string ©; values
-        // above 10FFFF or in the surrogate range make ConvertFromUtf32 throw.
-        Accept(char.ConvertFromUtf32(int.Parse(HexInputBox.Text, NumberStyles.HexNumber)));
+        // above 10FFFF or in the surrogate range, which ConvertFromUtf32 refuses, get the message
+        // above.
+        Accept(char.ConvertFromUtf32(codePoint));
     }
 
     private void FirstCharButton_Click(object sender, RoutedEventArgs e)

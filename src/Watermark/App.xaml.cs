@@ -187,7 +187,9 @@ namespace Watermark
         private static void LoadUserCulture()
         {
             Logger.Info("Setting User Culture.");
-            UserCulture = CultureInfo.CurrentCulture;
+            // The system culture is stored only while no locale is, so a chosen language stays.
+            if (string.IsNullOrEmpty(Settings.Default.UserLocale))
+                UserCulture = CultureInfo.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = UserCulture;
             Thread.CurrentThread.CurrentUICulture = UserCulture;
 

@@ -252,7 +252,7 @@ namespace Watermark.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("en-US")]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
         public global::System.String UserLocale {
             get {
                 return ((global::System.String)(this["UserLocale"]));

@@ -28,9 +28,17 @@ namespace Watermark.Views
                 return;
             }
             // The copy overwrites any earlier copy on the desktop. A missing log is reported by
-            // the check above, but the copy itself can still throw, for example if the log is
-            // locked.
-            System.IO.File.Copy(App.App_Logfile_Path, System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), App.App_Logfile_Name), true);
+            // the check above; a copy that fails, for example on a read-only earlier copy, is
+            // shown and logged.
+            try
+            {
+                System.IO.File.Copy(App.App_Logfile_Path, System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), App.App_Logfile_Name), true);
+            }
+            catch (Exception ex)
+            {
+                this.DisplayException(ex);
+                return;
+            }
             MessageBox.Show(string.Format(Strings.PromptLogFileCopied, Models.WApp.AppName, App.App_Logfile_Name), Strings.PromptTitleCopyLogFile,
                 MessageBoxButton.OK, MessageBoxImage.Asterisk);
         }

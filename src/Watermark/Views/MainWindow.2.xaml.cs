@@ -299,7 +299,9 @@ namespace Watermark.Views
                                           {
                                               // Copying into a new Bitmap gives this handler its
                                               // own image, separate from later preview updates.
-                                              Bitmap bmp = new Bitmap((Image) WApp.Processor.PreviewImage.Clone());
+                                              var clone = (Image) WApp.Processor.PreviewImage.Clone();
+                                              Bitmap bmp = new Bitmap(clone);
+                                              clone.Dispose();
                                               // GetHbitmap allocates an unmanaged GDI bitmap
                                               // handle. DeleteObject releases it after
                                               // CreateBitmapSourceFromHBitmap has copied the
@@ -315,6 +317,7 @@ namespace Watermark.Views
                                               // usable across threads.
                                               bs.Freeze();
                                               Win32.DeleteObject(img);
+                                              bmp.Dispose();
                                               imgPreview.Source = bs;
                                               txtPreviewInfo.Text = null;
                                               if (CurrentImageSource != null)
@@ -662,7 +665,9 @@ namespace Watermark.Views
                                    Filter = GetFilterString(ImageIO.SupportedEncoderImageFormats, true)
                                };
             var defaultSaveExtn = ImageIO.EncoderGuidToFormatDescription(Settings.Default.DefaultProfileEncoder);
-            sfdImage.FilterIndex = Array.FindIndex(sfdImage.Filter.Split('|'), d => d == defaultSaveExtn);
+            // FilterIndex counts description|patterns pairs from 1, so piece 2 (the second
+            // description) is pair 2.
+            sfdImage.FilterIndex = Array.FindIndex(sfdImage.Filter.Split('|'), d => d == defaultSaveExtn) / 2 + 1;
             return sfdImage;
         }
 
@@ -883,8 +888,8 @@ namespace Watermark.Views
         }
 
         /// <summary>
-        /// Rebuilds the menu from settings, trims the stored list to RecentFileCount by dropping
-        /// entries from the end, and saves user settings. The finally block sets the visibility of
+        /// Trims the stored list to RecentFileCount by dropping entries from the end, rebuilds the
+        /// menu from settings, and saves user settings. The finally block sets the visibility of
         /// the menu and its separator even when the list is null and the method returns early.
         /// </summary>
         private void RefreshRecentFiles()
@@ -895,15 +900,15 @@ namespace Watermark.Views
                 mnuRecentFiles.Items.Clear();
                 if (Settings.Default.UserRecentFiles == null)
                     return;
+                // With RecentFileCount at 5 and 7 stored entries, the last two are removed.
+                while (Settings.Default.UserRecentFiles.Count > Settings.Default.RecentFileCount)
+                    Settings.Default.UserRecentFiles.RemoveAt(Settings.Default.UserRecentFiles.Count - 1);
                 foreach (string path in Settings.Default.UserRecentFiles)
                 {
                     MenuItem mnuFile = new MenuItem {Header = path, Height = mnuRecentFiles.Height};
                     mnuFile.Click += RecentFile_Click;
                     mnuRecentFiles.Items.Add(mnuFile);
                 }
-                // With RecentFileCount at 5 and 7 stored entries, the last two are removed.
-                while (Settings.Default.UserRecentFiles.Count > Settings.Default.RecentFileCount)
-                    Settings.Default.UserRecentFiles.RemoveAt(Settings.Default.UserRecentFiles.Count - 1);
                 App.SaveUserSettings();
             }
             finally

@@ -39,7 +39,8 @@ namespace Watermark.Views
         /////////////////////////////////////////////////////////////////////
         private void InsertUnicode_Click(object sender, RoutedEventArgs e)
         {
-            if (!Regex.IsMatch(txtUnicode.Text, "^[0-9a-fA-F]{4}$"))
+            // Four hex digits outside the surrogate range D800-DFFF, which no character takes.
+            if (!Regex.IsMatch(txtUnicode.Text, "^(?![dD][89a-fA-F])[0-9a-fA-F]{4}$"))
             {
                 MessageBox.Show(Strings.PromptErrorSymbolUnicode, Strings.PromptTitleError, MessageBoxButton.OK, MessageBoxImage.Error);
                 txtUnicode.SelectAll();
