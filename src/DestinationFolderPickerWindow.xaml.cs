@@ -39,6 +39,13 @@ public partial class DestinationFolderPickerWindow : System.Windows.Window
 
     private UploadProvider _provider => DataContext as UploadProvider;
 
+    protected override void OnClosed(System.EventArgs e)
+    {
+        base.OnClosed(e);
+        _credential.PropertyChanged -= OnCredentialPropertyChanged;
+        _provider.PropertyChanged -= OnProviderPropertyChanged;
+    }
+
     private void OnCredentialPropertyChanged(object sender, PropertyChangedEventArgs e)
     {
         Execute.RunOnDispatcher(this, () =>
@@ -148,7 +155,7 @@ public partial class DestinationFolderPickerWindow : System.Windows.Window
                 }
                 if (string.IsNullOrEmpty(file.Extension))
                 {
-                    file = new FileInfo(string.Format("{0}.{1}", fileNameTextBox.Text, providerComboBox.SelectedItem));
+                    file = new FileInfo(string.Format("{0}.{1}", fileNameTextBox.Text, ImageCodecs.Encoders.First(encoder => encoder.Key.Item1 == (string)providerComboBox.SelectedItem).Value.First()));
                 }
                 PublishFile(target, file);
             }
@@ -285,6 +292,10 @@ public partial class DestinationFolderPickerWindow : System.Windows.Window
             var credential = GetCredential();
             await _provider.Deauthorise(ref credential);
             credential.UploadDestination = null;
+        }
+        catch (System.Exception e)
+        {
+            Execute.ShowErrorDialog(this, e, null);
         }
         finally
         {

@@ -65,24 +65,24 @@ internal sealed class DropNetUploadProvider : CloudUploadProvider
     {
         var enumerated = HttpUtility.ParseQueryString(uri.ToString().Remove(0, state.Length));
 
-        if (enumerated.AllKeys.All(i => i != "oauth_problem"))
+        if (enumerated.AllKeys.All(i => i != "code"))
         {
             throw new Exception("Error during authentication");
         }
 
-        if (enumerated.AllKeys.All(i => i != "user_denied"))
+        if (enumerated.AllKeys.All(i => i != "state"))
         {
             throw new Exception("Error during authentication");
         }
 
-        if (enumerated["user_denied"] != codeOrToken)
+        if (enumerated["state"] != codeOrToken)
         {
             throw new Exception("Error during authentication");
         }
 
         OnAuthorised();
 
-        return enumerated["oauth_problem"];
+        return enumerated["code"];
     }
 
     public override bool IsRedirectUri(Uri uri)

@@ -43,7 +43,7 @@ sealed class GoogleDriveProvider : CloudUploadProvider
     public override string BuildLoginUrl(string state, string redirectUrl)
     {
         return
-            $"{AuthoriseBaseUrl}/o/oauth2/v2/auth?client_id={APIKey}&response_type=token&access_type=offline&immediate=1&force_promt=true&display=popup&scope={string.Join(" ", ActiveFolders)}&redirect_uri={redirectUrl}";
+            $"{AuthoriseBaseUrl}/o/oauth2/v2/auth?client_id={APIKey}&response_type=code&access_type=offline&immediate=1&force_promt=true&display=popup&scope={DriveService.Scope.Drive}&redirect_uri={redirectUrl}";
     }
 
     public override string RequestAccessToken(string code, string redirectUrl, Uri hashFragment)
@@ -201,7 +201,7 @@ sealed class GoogleDriveProvider : CloudUploadProvider
         {
             var serviceCredential = (UserCredential)Service.HttpClientInitializer;
             var accessTokenExpireTime = serviceCredential.Token.Issued.AddSeconds(serviceCredential.Token.ExpiresInSeconds.GetValueOrDefault());
-            if (accessTokenExpireTime <= DateTime.Now) return;
+            if (accessTokenExpireTime > DateTime.Now) return;
         }
 
         if (Service != null)
@@ -250,7 +250,7 @@ sealed class GoogleDriveProvider : CloudUploadProvider
         return new UploadMetadata
         {
             Id = file.Id,
-            Path = string.Format("{0}/{1}/{2}", parent?.Path ?? string.Empty, (parent?.Path?.EndsWith("/") ?? false) ? string.Empty : "/", file.Title),
+            Path = string.Format("{0}{1}{2}", parent?.Path ?? string.Empty, (parent?.Path?.EndsWith("/") ?? false) ? string.Empty : "/", file.Title),
             Description = file.Description,
             IsFolder = file.MimeType == "application/vnd.google-apps.folder",
             ModifiedDateTime = file.ModifiedDate,

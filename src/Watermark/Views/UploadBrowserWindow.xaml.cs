@@ -60,6 +60,14 @@ namespace Watermark.Views
             get { return DataContext as IUploadProvider; }
         }
 
+        protected override void OnClosed(EventArgs e)
+        {
+            base.OnClosed(e);
+            // The provider and the credential outlive the window, so their handlers are removed.
+            Provider.PropertyChanged -= Provider_PropertyChanged;
+            _credential.PropertyChanged -= _credential_PropertyChanged;
+        }
+
         private void _credential_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             this.Dispatch(() =>
@@ -202,10 +210,10 @@ ImageIO.SupportedEncoderImageFormats.Keys.Select(k => k.Item1).ToArray();
                         return;
                     }
 
-                    // With no extension the chosen format is appended, e.g. "shot" with "png"
-                    // becomes "shot.png".
+                    // With no extension the chosen format's first extension is appended, e.g. "shot"
+                    // with "JPEG" becomes "shot.JPG".
                     if (string.IsNullOrEmpty(file.Extension))
-                        file = new FileInfo(string.Format("{0}.{1}", txtFilename.Text, cmbFormat.SelectedItem));
+                        file = new FileInfo(string.Format("{0}.{1}", txtFilename.Text, ImageIO.SupportedEncoderImageFormats.First(f => f.Key.Item1 == (string) cmbFormat.SelectedItem).Value.First()));
 
                     PublishPreviewAndClose(meta, file);
                 }
@@ -325,6 +333,10 @@ ImageIO.SupportedEncoderImageFormats.Keys.Select(k => k.Item1).ToArray();
                 await Provider.Deauthorise(ref cred);
                 // Clears the stored folder so a later connection does not reuse it.
                 cred.UploadDestination = null;
+            }
+            catch (Exception ex)
+            {
+                this.DisplayException(ex);
             }
             finally
             {

@@ -109,7 +109,8 @@ namespace Watermark.UploadProviders.GoogleDrive
 		public override bool IsRedirectOK(Uri uri)
 		{
 			// https://developers.google.com/drive/api/v2/reference/errors
-			return !uri.Fragment.Contains(@"error");
+			// The code flow returns a denial in the query, not the fragment.
+			return !uri.Fragment.Contains(@"error") && !uri.Query.Contains(@"error");
 		}
 
 		public override Task<bool> Deauthorise(ref UploadProviderCredential credential)
