@@ -137,7 +137,7 @@ namespace Watermark.Lib
             ConvMatrix m,
             bool skipTransparentPixels,
             int offset3D,
-            int transparency)
+            int opacity)
         {
             // A zero factor would divide by zero below; false means nothing was drawn.
             if (m.Factor == 0) return false;
@@ -209,9 +209,8 @@ namespace Watermark.Lib
                     // offset3D is a percentage mapped onto 0-255: 50 adds round(127.5) = 128.
                     nPixelTotal += (int)Math.Round(offset3D * 2.55);
 
-                    // Keeps transparency percent of the value: at 40, 200 becomes 200 - round(120)
-                    // = 80.
-                    nPixelTotal -= (int)Math.Round(nPixelTotal * ((100 - transparency) / (double)100));
+                    // Keeps opacity percent of the value: at 40, 200 becomes 200 - round(120) = 80.
+                    nPixelTotal -= (int)Math.Round(nPixelTotal * ((100 - opacity) / (double)100));
 
                     // IMAGE
                     byte* dPixel = p + ((int)destY * (stride + nOffset * 4) + (int)destX * 4);

@@ -49,9 +49,9 @@ namespace Watermark.Processing
 
 			// After the session layers, one further layer is rendered. It starts as a new Layer
 			// and is then passed to LicenceManager.IsLicenced.
-			var layerNew = new Layer();
-			LicenceManager.IsLicenced(layerNew);
-			ProcessLayer(job, layerNew, procImage, isPreview);
+			var licenceLayer = new Layer();
+			LicenceManager.IsLicenced(licenceLayer);
+			ProcessLayer(job, licenceLayer, procImage, isPreview);
 		}
 
 		/// <summary>
@@ -155,13 +155,13 @@ namespace Watermark.Processing
 		{
 			if (string.IsNullOrEmpty(layer.TextWatermarkText) || string.IsNullOrEmpty(layer.TextFont)) return;
 
-			var minorSize = Math.Max(procImage.Size.Width, procImage.Size.Height);
+			var longerSide = Math.Max(procImage.Size.Width, procImage.Size.Height);
 			var fontSizeRaw = layer.TextSizeUnits > 0 ? layer.TextSizeUnits : 1;
 
 			// In percentage mode the size is a share of the image's larger side, in pixels. For
 			// example, on a 4000x3000 image a value of 2 gives 40 px. Otherwise the value is in
 			// points. Values of zero or below are treated as 1.
-			var fontSize = (float)(layer.TextSizePercentageOfImage ? (minorSize / 100f) * fontSizeRaw : fontSizeRaw);
+			var fontSize = layer.TextSizePercentageOfImage ? (longerSide / 100f) * fontSizeRaw : fontSizeRaw;
 
 			var style = FontStyle.Regular;
 			if (layer.TextBold) style |= FontStyle.Bold;
@@ -224,7 +224,7 @@ namespace Watermark.Processing
 
 								if (borderWidth > 0)
 								{
-									using (var boarderPen = new Pen(borderColour))
+									using (var borderPen = new Pen(borderColour))
 									{
 										if (embossWidth > 0)
 										{
@@ -244,8 +244,8 @@ namespace Watermark.Processing
 											}
 										}
 
-										boarderPen.Width = (procImage.Width / 1000f) * borderWidth;
-										g.DrawPath(boarderPen, path);
+										borderPen.Width = (procImage.Width / 1000f) * borderWidth;
+										g.DrawPath(borderPen, path);
 									}
 								}
 							}
@@ -300,10 +300,10 @@ namespace Watermark.Processing
 					{
 						// The emboss depth is clamped to the range -100 to 100.
 						var depth = layer.ImageEmbossDepth > 100 ? 100 : layer.ImageEmbossDepth < -100 ? -100 : layer.ImageEmbossDepth;
-						var transparency = 100 - layer.Transparency;
+						var opacity = 100 - layer.Transparency;
 
 						RepeatLayerAction(layer, procImage.Size, Rectangle.Round(dest), overlay.Size,
-							newDest => ((Bitmap)procImage).TransparentEmboss(overlay, newDest.Location, Matrices.EmbossConvMatrix, true, depth, transparency));
+							newDest => ((Bitmap)procImage).TransparentEmboss(overlay, newDest.Location, Matrices.EmbossConvMatrix, true, depth, opacity));
 					}
 					else
 					{
@@ -339,13 +339,13 @@ namespace Watermark.Processing
 		{
 			if (string.IsNullOrEmpty(layer.BarcodeContent)) return;
 
-			var minorSize = Math.Max(procImage.Size.Width, procImage.Size.Height);
+			var longerSide = Math.Max(procImage.Size.Width, procImage.Size.Height);
 
 			// The QR code is square, sized as a percentage of the image's larger side with a
 			// minimum of 1 percent. For example, 3000 px at 10 percent gives 300x300.
 			var percent = layer.BarcodeSizePercent > 0 ? layer.BarcodeSizePercent : 1;
 
-			var computedSize = (int)((minorSize / 100d) * percent);
+			var computedSize = (int)((longerSide / 100d) * percent);
 			var size = new Size(computedSize, computedSize);
 
 			var dest = CalculateDestination(layer, size, procImage.Size);
@@ -383,11 +383,11 @@ namespace Watermark.Processing
 
 			using (var g = Graphics.FromImage(procImage))
 			{
-				var minorSize = Math.Max(procImage.Size.Width, procImage.Size.Height);
+				var longerSide = Math.Max(procImage.Size.Width, procImage.Size.Height);
 				// The width and indent are percentages of the image's larger side. For example,
 				// 4000 px at 2 percent gives an 80 px line.
-				var borderWidth = (int)Math.Round(minorSize * (layer.BorderWidthPercent / 100d));
-				var borderIndent = (int)Math.Round(minorSize * (layer.BorderIndentPercent / 100d));
+				var borderWidth = (int)Math.Round(longerSide * (layer.BorderWidthPercent / 100d));
+				var borderIndent = (int)Math.Round(longerSide * (layer.BorderIndentPercent / 100d));
 
 				var borderColour = layer.BorderColour.Colour.SetTransparency(layer.TransparencyAlpha);
 
@@ -407,17 +407,17 @@ namespace Watermark.Processing
 
 			using (var g = Graphics.FromImage(procImage))
 			{
-				var minorSize = Math.Max(procImage.Size.Width, procImage.Size.Height);
-				var crossThickness = (int) Math.Round(minorSize * (layer.CrossThicknessPercent/100d));
+				var longerSide = Math.Max(procImage.Size.Width, procImage.Size.Height);
+				var crossThickness = (int) Math.Round(longerSide * (layer.CrossThicknessPercent/100d));
 
 				var crossColour = layer.CrossColour.Colour.SetTransparency(layer.TransparencyAlpha);
 				
-				using (var borderPen = new Pen(crossColour, crossThickness))
+				using (var crossPen = new Pen(crossColour, crossThickness))
 				{
 					// The two lines run from corner to corner, forming an X across the whole
 					// image.
-					g.DrawLine(borderPen, 0, 0, procImage.Width, procImage.Height);
-					g.DrawLine(borderPen, procImage.Width, 0, 0, procImage.Height);
+					g.DrawLine(crossPen, 0, 0, procImage.Width, procImage.Height);
+					g.DrawLine(crossPen, procImage.Width, 0, 0, procImage.Height);
 				}
 			}
 		}
@@ -446,7 +446,7 @@ namespace Watermark.Processing
 					dest.Y += objSize.Height;
 
 				if (layer.RepeatHorizontally)
-					dest.X = dest.X >= destSize.Width ? 0 : dest.X += objSize.Width;
+					dest.X = dest.X >= destSize.Width ? 0 : dest.X + objSize.Width;
 			}
 		}
 
