@@ -111,8 +111,7 @@ internal static class ImageIO
     private static EncoderParameters GetEncoderParameters(long quality)
     {
         EncoderParameters eps = new(1);
-        Encoder? eQuality = Encoder.Quality;
-        eps.Param[0] = new EncoderParameter(eQuality, quality);
+        eps.Param[0] = new EncoderParameter(Encoder.Quality, quality);
         return eps;
     }
 

@@ -327,7 +327,7 @@ internal class Processor : IProcessor
             }
             catch (Exception innerEx)
             {
-                _logger.Error((object)"Unable to clean up output", innerEx);
+                _logger.Error("Unable to clean up output", innerEx);
             }
 
             if (profileImage != null)
@@ -433,7 +433,7 @@ internal class Processor : IProcessor
             {
                 lock (profile)
                 {
-                    stringBuilder.Append((object)profile.FileCounterStart);
+                    stringBuilder.Append(profile.FileCounterStart);
                     profile.FileCounterStart += profile.FileCounterIncrement;
                 }
             }
@@ -445,17 +445,15 @@ internal class Processor : IProcessor
 
         // The original format keeps the source's extension; otherwise the profile's encoder, or
         // the default one, names it.
-        string str = originalFile.Extension;
+        string extension = originalFile.Extension;
         if (!profile.ImageFormatOriginal)
         {
-            str = string.Format(".{0}", ImageIO.EncoderGuidToExtension(profile.ImageFormatOutputFormat ?? _imageFormatId));
+            extension = string.Format(".{0}", ImageIO.EncoderGuidToExtension(profile.ImageFormatOutputFormat ?? _imageFormatId));
         }
 
-        stringBuilder.Append(str);
-        var path2 = Path.Combine(directoryInfo.FullName, stringBuilder.ToString());
-        var fileInfo = new FileInfo(path2);
-        bool flag = profile.FileSaveToFileEnabled && !profile.FileOverwriteExistingFiles;
-        if (flag && fileInfo.Exists)
+        stringBuilder.Append(extension);
+        var fileInfo = new FileInfo(Path.Combine(directoryInfo.FullName, stringBuilder.ToString()));
+        if (profile.FileSaveToFileEnabled && !profile.FileOverwriteExistingFiles && fileInfo.Exists)
         {
             return null;
         }
@@ -520,7 +518,7 @@ internal class Processor : IProcessor
     {
         if (profile.ImageFormatCustomDpi && profile.ImageFormatDpi > 0)
         {
-            ((Bitmap)image).SetResolution((float)profile.ImageFormatDpi, (float)profile.ImageFormatDpi);
+            ((Bitmap)image).SetResolution(profile.ImageFormatDpi, profile.ImageFormatDpi);
         }
 
         if (profile.ImageFormatSaveasGreyscale)
