@@ -23,10 +23,10 @@ namespace Watermark.Lib
             if (!session.Profiles.Any())
                 validationErrors.Add(new ValidationError("Enabled", typeof(Profile), I8n.Strings.Val_NoProfiles));
 
-            foreach (Layer l in session.Layers)
-                if ((l.TextCounterIncrement > 0) && l.TextCounterStart == null)
+            foreach (Layer layer in session.Layers)
+                if ((layer.TextCounterIncrement > 0) && layer.TextCounterStart == null)
                 {
-                    validationErrors.Add(new ValidationError("TextCounterStart", typeof(Layer), I8n.Strings.Val_LayerMissingCounterStart, l));
+                    validationErrors.Add(new ValidationError("TextCounterStart", typeof(Layer), I8n.Strings.Val_LayerMissingCounterStart, layer));
                 }
 
             // Also true when there are no profiles, so an empty session reports both missing and
@@ -34,30 +34,30 @@ namespace Watermark.Lib
             if (session.Profiles.All(p => !p.FileSaveToFileEnabled && !p.UploadEnable))
                 validationErrors.Add(new ValidationError("Enabled", typeof(Profile), I8n.Strings.Val_NoActiveProfiles));
 
-            foreach (Profile tp in session.Profiles)
+            foreach (Profile profile in session.Profiles)
             {
-                if (tp.FileSaveToFileEnabled)
+                if (profile.FileSaveToFileEnabled)
                 {
-                    if (string.IsNullOrEmpty(tp.FileDestination))
-                        validationErrors.Add(new ValidationError("FileDestination", typeof(Profile), I8n.Strings.Val_ProfileNoDestination, tp));
+                    if (string.IsNullOrEmpty(profile.FileDestination))
+                        validationErrors.Add(new ValidationError("FileDestination", typeof(Profile), I8n.Strings.Val_ProfileNoDestination, profile));
 
                     // Renaming builds names from prefix, start and increment, so each is checked
                     // only when renaming is on.
-                    if (tp.FileRenameFiles && string.IsNullOrEmpty(tp.FilePrefix))
-                        validationErrors.Add(new ValidationError("FilePrefix", typeof(Profile), I8n.Strings.Val_ProfileNoPrefix, tp));
+                    if (profile.FileRenameFiles && string.IsNullOrEmpty(profile.FilePrefix))
+                        validationErrors.Add(new ValidationError("FilePrefix", typeof(Profile), I8n.Strings.Val_ProfileNoPrefix, profile));
 
-                    if (tp.FileRenameFiles && tp.FileCounterStart == null)
-                        validationErrors.Add(new ValidationError("FileCounterStart", typeof(Profile), I8n.Strings.Val_ProfileNoPrefixStart, tp));
+                    if (profile.FileRenameFiles && profile.FileCounterStart == null)
+                        validationErrors.Add(new ValidationError("FileCounterStart", typeof(Profile), I8n.Strings.Val_ProfileNoPrefixStart, profile));
 
                     // An increment below 1 would repeat or reverse numbers and produce colliding
                     // file names.
-                    if (tp.FileRenameFiles && tp.FileCounterIncrement < 1)
-                        validationErrors.Add(new ValidationError("FileCounterIncrement", typeof(Profile), I8n.Strings.Val_ProfileNoPrefixIncrement, tp));
+                    if (profile.FileRenameFiles && profile.FileCounterIncrement < 1)
+                        validationErrors.Add(new ValidationError("FileCounterIncrement", typeof(Profile), I8n.Strings.Val_ProfileNoPrefixIncrement, profile));
                 }
 
-                if (tp.UploadEnable)
+                if (profile.UploadEnable)
                 {
-                    foreach (var credential in tp.UploadProviderCredentials)
+                    foreach (var credential in profile.UploadProviderCredentials)
                     {
                         // Disabled credentials are ignored even when unconnected; only enabled
                         // providers must have connected.
@@ -66,7 +66,7 @@ namespace Watermark.Lib
 
                         if (!credential.HasConnected)
                             validationErrors.Add(new ValidationError("HasConnected", typeof(UploadProviders.UploadProviderCredential), 
-                                string.Format(I8n.Strings.Val_UploadEnabledNotConnected, credential.ProviderName), tp));
+                                string.Format(I8n.Strings.Val_UploadEnabledNotConnected, credential.ProviderName), profile));
                     }
                 }
             }

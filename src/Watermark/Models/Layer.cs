@@ -4,8 +4,8 @@
  * changes. The five ColourWrapper properties pass their wrapper's change events on as a change of
  * the layer property, so a colour edit looks like any other layer edit to listeners. Read-only
  * properties derive the localized position label, the alpha value and a 0–1 opacity from the
- * stored settings and are left out of XML. Clone makes the shallow copies that WApp.ApplyTemplate
- * puts into a session.
+ * stored settings and are left out of XML. Clone makes the copies, each with its own colours, that
+ * WApp.ApplyTemplate puts into a session.
  */
 using System;
 using System.ComponentModel;

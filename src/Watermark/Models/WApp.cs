@@ -473,7 +473,7 @@ ZXing.Net";
                 var templateFiles = Directory.GetFiles(templatesLocation,
                     templateFileExtension);
 
-                var sessionSerliaser = new SessionSerialiser();
+                var sessionSerialiser = new SessionSerialiser();
 
                 foreach (var file in templateFiles)
                 {
@@ -484,30 +484,30 @@ ZXing.Net";
                         // Swaps the file's extension for .png in the full path, so
                         // C:\T\tpl_Portrait.ses looks for C:\T\tpl_Portrait.png. A template
                         // without that image is skipped.
-                        var tids =
+                        var templateImagePath =
                             fi.FullName.Remove(fi.FullName.Length - fi.Extension.Length, fi.Extension.Length) + ".png";
-                        if (!File.Exists(tids))
-                            throw new FileNotFoundException($"Template image not found: '{tids}.");
+                        if (!File.Exists(templateImagePath))
+                            throw new FileNotFoundException($"Template image not found: '{templateImagePath}.");
 
                         // The display name is the second "_"-separated part of the file name once
                         // the extension is removed. "tpl_Portrait.ses" gives "Portrait" and
                         // "a_b_c.ses" gives "b". A name with no underscore throws, and the file is
                         // skipped.
-                        var tn = fi.Name.Replace(fi.Extension, string.Empty).Split(new[] {'_'},
+                        var templateName = fi.Name.Replace(fi.Extension, string.Empty).Split(new[] {'_'},
                             StringSplitOptions.RemoveEmptyEntries)[1];
                         Session session = null;
                         // Opened read-only with shared read access, so templates in a read-only
                         // folder, or ones already open for reading elsewhere, can still be loaded.
                         using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
-                            session = sessionSerliaser.Deserialise(stream);
+                            session = sessionSerialiser.Deserialise(stream);
                         }
 
                         Templates.Add(new Template
                         {
                             Session = session,
-                            TemplateImagePath = tids,
-                            TemplateName = tn
+                            TemplateImagePath = templateImagePath,
+                            TemplateName = templateName
                         });
                     }
                     catch (Exception ex)
