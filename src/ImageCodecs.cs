@@ -17,19 +17,19 @@ internal static class ImageCodecs
 
     static ImageCodecs()
     {
-        ImageCodecs.Log = Watermark.App.Logger;
-        ImageCodecs.Initialize();
+        Log = Watermark.App.Logger;
+        Initialize();
     }
 
     public static IDictionary<Tuple<string, Guid>, IEnumerable<string>> Decoders
     {
         get
         {
-            return ImageCodecs.decoders;
+            return decoders;
         }
         private set
         {
-            ImageCodecs.decoders = value;
+            decoders = value;
         }
     }
 
@@ -37,23 +37,23 @@ internal static class ImageCodecs
     {
         get
         {
-            return ImageCodecs.encoders;
+            return encoders;
         }
         private set
         {
-            ImageCodecs.encoders = value;
+            encoders = value;
         }
     }
 
     private static void Initialize()
     {
-        ImageCodecs.Log.Info(Module1.ar<string>(3342319734u));
-        ImageCodecs.Decoders = new Dictionary<Tuple<string, Guid>, IEnumerable<string>>();
-        ImageCodecs.Log.Info(string.Format(Module1.aq<string>(312311513u), (object)ImageCodecs.Decoders.Keys.Count));
-        ImageCodecs.AddCodecs(ImageCodecInfo.GetImageDecoders(), ImageCodecs.Decoders);
-        ImageCodecs.Encoders = new Dictionary<Tuple<string, Guid>, IEnumerable<string>>();
-        ImageCodecs.Log.Info(string.Format(Module1.aq<string>(559438443u), (object)ImageCodecs.Encoders.Keys.Count));
-        ImageCodecs.AddCodecs(ImageCodecInfo.GetImageEncoders(), ImageCodecs.Encoders);
+        Log.Info(Module1.ar<string>(3342319734u));
+        Decoders = new Dictionary<Tuple<string, Guid>, IEnumerable<string>>();
+        Log.Info(string.Format(Module1.aq<string>(312311513u), Decoders.Keys.Count));
+        AddCodecs(ImageCodecInfo.GetImageDecoders(), Decoders);
+        Encoders = new Dictionary<Tuple<string, Guid>, IEnumerable<string>>();
+        Log.Info(string.Format(Module1.aq<string>(559438443u), Encoders.Keys.Count));
+        AddCodecs(ImageCodecInfo.GetImageEncoders(), Encoders);
     }
 
     private static void AddCodecs(IEnumerable<ImageCodecInfo> codecs, IDictionary<Tuple<string, Guid>, IEnumerable<string>> map)
@@ -92,42 +92,41 @@ internal static class ImageCodecs
             }
             break;
         }
-        ImageCodecInfo codec = ImageCodecs.FindEncoder(file.Extension);
+        ImageCodecInfo codec = FindEncoder(file.Extension);
         if (codec == null)
         {
             throw new Exception(string.Format(Module1.ar<string>(1340007423u), file.Extension));
         }
-        using EncoderParameters parameters = ImageCodecs.CreateEncoderParameters(quality);
+        using EncoderParameters parameters = CreateEncoderParameters(quality);
         image.Save(path, codec, parameters);
     }
 
     public static string FindExtensionByFormatId(Guid formatId)
     {
-        return (from kvp in ImageCodecs.Encoders
+        return (from kvp in Encoders
                 where kvp.Key.Item2 == formatId
-                select kvp.Value.FirstOrDefault<string>()).FirstOrDefault<string>();
+                select kvp.Value.FirstOrDefault()).FirstOrDefault();
     }
 
     public static string FindDescriptionByFormatId(Guid formatId)
     {
-        return (from kvp in ImageCodecs.Encoders
+        return (from kvp in Encoders
                 where kvp.Key.Item2 == formatId
-                select kvp.Key.Item1).FirstOrDefault<string>();
+                select kvp.Key.Item1).FirstOrDefault();
     }
 
     private static EncoderParameters CreateEncoderParameters(long quality)
     {
         EncoderParameters parameters = new EncoderParameters();
-        Encoder encoder = Encoder.Quality;
-        parameters.Param[0] = new EncoderParameter(encoder, quality);
+        parameters.Param[0] = new EncoderParameter(Encoder.Quality, quality);
         return parameters;
     }
 
     public static ImageCodecInfo FindEncoder(string extension)
     {
-        Guid formatId = (from kvp in ImageCodecs.Encoders
+        Guid formatId = (from kvp in Encoders
                          where kvp.Value.Any(x => x.Equals(extension.Replace(Module1.ao<string>(1849103527u), string.Empty), StringComparison.InvariantCultureIgnoreCase))
-                         select kvp.Key.Item2).FirstOrDefault<Guid>();
+                         select kvp.Key.Item2).FirstOrDefault();
         ImageCodecInfo imageCodecInfo = ImageCodecInfo.GetImageEncoders().FirstOrDefault(codecInfo => codecInfo.FormatID == formatId);
         if (imageCodecInfo == null)
         {
