@@ -7,7 +7,7 @@ using System.IO;
 using System.Windows;
 
 internal static class Extensions {
-    public static void ShowErrorDialog(this Window o, Exception ex, string message = null) {
+    public static void ShowErrorDialog(this Window window, Exception ex, string message = null) {
         MainApplication.Logger.Error(ex.Message, ex);
         MessageBox.Show(string.Format("{0} {1}", message ?? ResourceStrings.LocalizedText081, ex.Message), ResourceStrings.LocalizedText091, MessageBoxButton.OK, MessageBoxImage.Error);
     }
@@ -52,7 +52,7 @@ internal static class Extensions {
         return thumbnailBitmap;
     }
 
-    public static Image LoadImage(string imagePath, bool hasWatermark) {
+    public static Image LoadImage(string imagePath, bool useEmbeddedColourInfo) {
         Image image = null;
         try {
             if (!IsExistingFilePath(imagePath)) {
@@ -79,7 +79,7 @@ internal static class Extensions {
         }
     }
 
-    public unsafe static bool ApplyConvolutionFilter(this Bitmap image, Bitmap overlay, PointF position, Spacing filter, bool watermarkIsLightArea, int reduceBrightness, int reduceContrast) {
+    public unsafe static bool ApplyConvolutionFilter(this Bitmap image, Bitmap overlay, PointF position, Spacing filter, bool skipTransparentPixels, int depth, int opacity) {
         if (filter.ScaleX == 0) {
             return false;
         }
@@ -102,20 +102,20 @@ internal static class Extensions {
         int overlayDifferenceInStride = overlayBmStride - overlay.Width * 4;
 
         for (int y = 0; y < overlay.Height - 2; y++) {
-            float multiY = position.Y + y;
-            if (multiY < 0 || multiY >= image.Height - 2) {
+            float destY = position.Y + y;
+            if (destY < 0 || destY >= image.Height - 2) {
                 continue;
             }
 
             for (int x = 0; x < overlay.Width - 2; x++) {
-                float multiX = position.X + x;
-                if (multiX < 0 || multiX >= image.Width - 2) {
+                float destX = position.X + x;
+                if (destX < 0 || destX >= image.Width - 2) {
                     continue;
                 }
 
                 byte* ptrPixelOverlay = ptrFirstPixelOverlay + (y * (overlayBmStride + overlayDifferenceInStride * 4) + x * 4);
 
-                if (watermarkIsLightArea && ptrPixelOverlay[7 + overlayBmStride] == 0) {
+                if (skipTransparentPixels && ptrPixelOverlay[7 + overlayBmStride] == 0) {
                     continue;
                 }
 
@@ -130,14 +130,14 @@ internal static class Extensions {
                     newValueForPixel = 255;
                 }
 
-                newValueForPixel += (int)Math.Round(reduceBrightness * 2.55);
-                newValueForPixel -= (int)Math.Round(newValueForPixel * ((100L - reduceContrast) / 100d));
+                newValueForPixel += (int)Math.Round(depth * 2.55);
+                newValueForPixel -= (int)Math.Round(newValueForPixel * ((100L - opacity) / 100d));
 
-                byte* ptrMarkPixel = ptrFirstPixelOfImage + ((int)multiY * (imgBmStride + imgDifferenceInStride * 4) + (int)multiX * 4);
+                byte* ptrMarkPixel = ptrFirstPixelOfImage + ((int)destY * (imgBmStride + imgDifferenceInStride * 4) + (int)destX * 4);
 
-                int r = ptrMarkPixel[4] - newValueForPixel;
+                int b = ptrMarkPixel[4] - newValueForPixel;
                 int g = ptrMarkPixel[5] - newValueForPixel;
-                int b = ptrMarkPixel[6] - newValueForPixel;
+                int r = ptrMarkPixel[6] - newValueForPixel;
 
                 if (b < 0) {
                     b = 0;
@@ -160,9 +160,9 @@ internal static class Extensions {
                     r = 255;
                 }
 
-                ptrMarkPixel[4] = (byte)r;
+                ptrMarkPixel[4] = (byte)b;
                 ptrMarkPixel[5] = (byte)g;
-                ptrMarkPixel[6] = (byte)b;
+                ptrMarkPixel[6] = (byte)r;
             }
         }
 

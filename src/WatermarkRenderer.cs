@@ -224,7 +224,7 @@ internal class WatermarkRenderer : WatermarkContext //Process Image
                         using (var path = new GraphicsPath())
                         {
                             //AddString takes pixels, so points are converted at the image's resolution as MeasureString does
-                            path.AddString(text, font.FontFamily, (int)font.Style, font.Unit == GraphicsUnit.Point ? font.Size * graphics.DpiY / 72 : font.Size, origin, new StringFormat { Alignment = alignment });
+                            path.AddString(text, font.FontFamily, (int)font.Style, font.Unit == GraphicsUnit.Point ? font.Size * graphics.DpiY / MetricConstants.PointsPerInch : font.Size, origin, new StringFormat { Alignment = alignment });
 
                             graphics.FillPath(brush, path);
 
@@ -237,13 +237,13 @@ internal class WatermarkRenderer : WatermarkContext //Process Image
                                         using (var shadowPen = new Pen(shadowColour))
                                         {
                                             graphics.TranslateTransform(shadowOffset, shadowOffset);
-                                            shadowPen.Width = image.Width / 1000f * shadowOffset;
+                                            shadowPen.Width = image.Width / MetricConstants.ThousandScale * shadowOffset;
                                             graphics.DrawPath(shadowPen, path);
                                             graphics.TranslateTransform(-shadowOffset, -shadowOffset);
                                         }
                                     }
 
-                                    pen.Width = image.Width / 1000f * borderWidth;
+                                    pen.Width = image.Width / MetricConstants.ThousandScale * borderWidth;
                                     graphics.DrawPath(pen, path);
                                 }
                             }

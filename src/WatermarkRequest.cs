@@ -1,19 +1,16 @@
 using System;
-using System.Drawing.Text;
-using System.Windows;
-using System.Xaml;
 
 public class WatermarkRequest
 {
     private Watermark.Models.Session _session;
     private string _imageSource;
-    private string _html;
+    private string _subFolder;
 
-    public WatermarkRequest(Watermark.Models.Session session, string imageSource,string html)
+    public WatermarkRequest(Watermark.Models.Session session, string imageSource,string subFolder)
     {
         _session = session;
         ImageSource = imageSource;
-        _html = html;
+        _subFolder = subFolder;
     }
     public Watermark.Models.Session Session
     {
@@ -25,10 +22,10 @@ public class WatermarkRequest
         get { return _imageSource; }
         set { _imageSource = value; }
     }
-    public string Caption
+    public string SubFolder
     {
-        get { return _html; }
-        set { _html = value; }
+        get { return _subFolder; }
+        set { _subFolder = value; }
     }
     public override string ToString()
     {
