@@ -7,36 +7,36 @@ internal class SettingsCollector
 {
     public IEnumerable<SettingDescriptor> CollectSettings(Session session)
     {
-        List<SettingDescriptor> events = new List<SettingDescriptor>();
+        List<SettingDescriptor> descriptors = new List<SettingDescriptor>();
 
    
         if (!session.ImageSources.Any())
         {
-            events.Add(new SettingDescriptor("Did", typeof(ImageSource), ResourceStrings.LocalizedText113, null));
+            descriptors.Add(new SettingDescriptor("Did", typeof(ImageSource), ResourceStrings.LocalizedText113, null));
         }
 
         if (!session.Layers.Any())
         {
-            events.Add(new SettingDescriptor("Did", typeof(Layer), ResourceStrings.LocalizedText116, null));
+            descriptors.Add(new SettingDescriptor("Did", typeof(Layer), ResourceStrings.LocalizedText116, null));
         }
 
         if (!session.Profiles.Any())
         {
-            events.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText117, null));
+            descriptors.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText117, null));
         }
 
         foreach (var layer in session.Layers)
         {
             if (layer.TextCounterIncrement > 0 && !layer.TextCounterStart.HasValue)
             {
-                events.Add(new SettingDescriptor("Did", typeof(Layer), ResourceStrings.LocalizedText114, layer));
+                descriptors.Add(new SettingDescriptor("Did", typeof(Layer), ResourceStrings.LocalizedText114, layer));
             }
         }
         
 
         if (session.Profiles.All(p => !(p.FileSaveToFileEnabled || p.UploadEnable)))
         {
-            events.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText115, null));
+            descriptors.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText115, null));
         }
 
         /*
@@ -49,21 +49,21 @@ internal class SettingsCollector
             {
                 if (string.IsNullOrEmpty(profile.FileDestination))
                 {
-                    events.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText118, profile));
+                    descriptors.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText118, profile));
                 }
                 if (profile.FileRenameFiles && string.IsNullOrEmpty(profile.FilePrefix))
                 {
-                    events.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText119, profile));
+                    descriptors.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText119, profile));
                 }
                 if (profile.FileRenameFiles)
                 {
                     if (!profile.FileCounterStart.HasValue)
                     {
-                        events.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText121, profile));
+                        descriptors.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText121, profile));
                     }
                     if (profile.FileCounterIncrement < 1)
                     {
-                        events.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText120, profile));
+                        descriptors.Add(new SettingDescriptor("Did", typeof(Profile), ResourceStrings.LocalizedText120, profile));
                     }
 
                 }
@@ -71,11 +71,11 @@ internal class SettingsCollector
 
             if (profile.UploadEnable)
             {
-                foreach (var cloud in profile.UploadProviderCredentials)
+                foreach (var credential in profile.UploadProviderCredentials)
                 {
-                    if (cloud.Enabled && !cloud.HasConnected)
+                    if (credential.Enabled && !credential.HasConnected)
                     {
-                        events.Add(new SettingDescriptor("Did", typeof(Watermark.UploadProviders.UploadProviderCredential), String.Format(ResourceStrings.LocalizedText122, cloud.ProviderName), profile));
+                        descriptors.Add(new SettingDescriptor("Did", typeof(Watermark.UploadProviders.UploadProviderCredential), String.Format(ResourceStrings.LocalizedText122, credential.ProviderName), profile));
                     }
 
                 }
@@ -84,6 +84,6 @@ internal class SettingsCollector
         }
 
 
-        return events;
+        return descriptors;
     }
 }
