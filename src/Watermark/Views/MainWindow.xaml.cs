@@ -664,10 +664,10 @@ namespace Watermark.Views
                                {
                                    Filter = GetFilterString(ImageIO.SupportedEncoderImageFormats, true)
                                };
-            var defaultSaveExtn = ImageIO.EncoderGuidToFormatDescription(Settings.Default.DefaultProfileEncoder);
+            var defaultFormatDescription = ImageIO.EncoderGuidToFormatDescription(Settings.Default.DefaultProfileEncoder);
             // FilterIndex counts description|patterns pairs from 1, so piece 2 (the second
             // description) is pair 2.
-            sfdImage.FilterIndex = Array.FindIndex(sfdImage.Filter.Split('|'), d => d == defaultSaveExtn) / 2 + 1;
+            sfdImage.FilterIndex = Array.FindIndex(sfdImage.Filter.Split('|'), d => d == defaultFormatDescription) / 2 + 1;
             return sfdImage;
         }
 
@@ -1410,10 +1410,10 @@ namespace Watermark.Views
         {
             if (CurrentLayer == null)
                 return;
-            var l = CurrentLayer.Clone();
-            l.Name = l.Name + " - " + Strings.Copy;
-            WApp.CurrentSession.Layers.Add(l);
-            dgLayers.SelectedItem = l;
+            var layer = CurrentLayer.Clone();
+            layer.Name = layer.Name + " - " + Strings.Copy;
+            WApp.CurrentSession.Layers.Add(layer);
+            dgLayers.SelectedItem = layer;
         }
 
         /// <summary>
@@ -1428,10 +1428,10 @@ namespace Watermark.Views
             if (ndx < 1)
                 return;
             // move
-            var l = WApp.CurrentSession.Layers[ndx];
+            var layer = WApp.CurrentSession.Layers[ndx];
             WApp.CurrentSession.Layers.RemoveAt(ndx);
-            WApp.CurrentSession.Layers.Insert(ndx >= 1 ? --ndx : 0, l);
-            dgLayers.SelectedItem = l;
+            WApp.CurrentSession.Layers.Insert(ndx >= 1 ? --ndx : 0, layer);
+            dgLayers.SelectedItem = layer;
         }
 
         /// <summary>
@@ -1447,10 +1447,10 @@ namespace Watermark.Views
             if (ndx >= WApp.CurrentSession.Layers.Count - 1)
                 return;
             // move
-            var l = WApp.CurrentSession.Layers[ndx];
+            var layer = WApp.CurrentSession.Layers[ndx];
             WApp.CurrentSession.Layers.RemoveAt(ndx);
-            WApp.CurrentSession.Layers.Insert(++ndx >= WApp.CurrentSession.Layers.Count ? WApp.CurrentSession.Layers.Count : ndx, l);
-            dgLayers.SelectedItem = l;
+            WApp.CurrentSession.Layers.Insert(++ndx >= WApp.CurrentSession.Layers.Count ? WApp.CurrentSession.Layers.Count : ndx, layer);
+            dgLayers.SelectedItem = layer;
         }
 
         /// <summary>
@@ -1476,12 +1476,12 @@ namespace Watermark.Views
                     colourWindow.Color = Color.FromArgb(currColour.Color.A, currColour.Color.R, currColour.Color.G, currColour.Color.B);
                 if (System.Windows.Forms.DialogResult.Cancel == colourWindow.ShowDialog())
                     return;
-                var b = link.GetBindingExpression(Shape.FillProperty);
-                if (b == null)
+                var binding = link.GetBindingExpression(Shape.FillProperty);
+                if (binding == null)
                     return;
-                var c = (ColourWrapper) b.ResolvedSource;
+                var colour = (ColourWrapper) binding.ResolvedSource;
                 // change will be carried by the binded source
-                c.Colour = colourWindow.Color;
+                colour.Colour = colourWindow.Color;
             }
         }
 
@@ -1552,10 +1552,10 @@ namespace Watermark.Views
         {
             if (CurrentProfile == null)
                 return;
-            var l = CurrentProfile.Clone();
-            l.Name = l.Name + " - " + Strings.Copy;
-            WApp.CurrentSession.Profiles.Add(l);
-            dgProfiles.SelectedItem = l;
+            var profile = CurrentProfile.Clone();
+            profile.Name = profile.Name + " - " + Strings.Copy;
+            WApp.CurrentSession.Profiles.Add(profile);
+            dgProfiles.SelectedItem = profile;
         }
 
         /// <summary>
@@ -1570,10 +1570,10 @@ namespace Watermark.Views
             if (ndx < 1)
                 return;
             // move
-            var l = WApp.CurrentSession.Profiles[ndx];
+            var profile = WApp.CurrentSession.Profiles[ndx];
             WApp.CurrentSession.Profiles.RemoveAt(ndx);
-            WApp.CurrentSession.Profiles.Insert(ndx >= 1 ? --ndx : 0, l);
-            dgProfiles.SelectedItem = l;
+            WApp.CurrentSession.Profiles.Insert(ndx >= 1 ? --ndx : 0, profile);
+            dgProfiles.SelectedItem = profile;
         }
 
         /// <summary>
@@ -1588,10 +1588,10 @@ namespace Watermark.Views
             if (ndx >= WApp.CurrentSession.Profiles.Count - 1)
                 return;
             // move
-            var l = WApp.CurrentSession.Profiles[ndx];
+            var profile = WApp.CurrentSession.Profiles[ndx];
             WApp.CurrentSession.Profiles.RemoveAt(ndx);
-            WApp.CurrentSession.Profiles.Insert(++ndx >= WApp.CurrentSession.Profiles.Count ? WApp.CurrentSession.Profiles.Count : ndx, l);
-            dgProfiles.SelectedItem = l;
+            WApp.CurrentSession.Profiles.Insert(++ndx >= WApp.CurrentSession.Profiles.Count ? WApp.CurrentSession.Profiles.Count : ndx, profile);
+            dgProfiles.SelectedItem = profile;
         }
 
         /// <summary>

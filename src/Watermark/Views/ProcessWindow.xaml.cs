@@ -70,18 +70,18 @@ namespace Watermark.Views
         {
             // Only enabled credentials on profiles with upload turned on are checked. With none,
             // processing starts straight away.
-            var uploadProfiles =
+            var uploadCredentials =
                 _currentSession.Profiles.Where(p => p.UploadEnable).SelectMany(p => p.UploadProviderCredentials)
                     .Where(c => c.Enabled)
                     .ToArray();
-            if (uploadProfiles.Any())
+            if (uploadCredentials.Any())
             {
                 lblProgress.Content = Strings.ProcessStatusCheckingUploadProviders;
                 pbMain.IsIndeterminate = true;
 
                 // The check runs off the UI thread because CheckProviders blocks on each
                 // connection.
-                var badCreds = await Task.Factory.StartNew(() => CheckProviders(uploadProfiles));
+                var badCreds = await Task.Factory.StartNew(() => CheckProviders(uploadCredentials));
                 // If any provider fails, nothing is processed and the window closes.
                 if (badCreds != null && badCreds.Any())
                 {
