@@ -62,9 +62,9 @@ public class UpdateCheckService : IUpdateCheckService
 		}
 	}
 
-	public UpdateCheckService(ILog Log, string updateEndpoint)
+	public UpdateCheckService(ILog log, string updateEndpoint)
 	{
-		_log = Log;
+		_log = log;
 		_worker = new BackgroundWorker();
 		_worker.DoWork += Worker_DoWork;
 		_updateEndpoint = updateEndpoint;
@@ -90,7 +90,7 @@ public class UpdateCheckService : IUpdateCheckService
 		_nextCheck = null;
 		if (e.Result != null)
 		{
-			Watermark.Models.UpdateNotification updateNotification = (Watermark.Models.UpdateNotification)e.Result;
+			UpdateNotification updateNotification = (UpdateNotification)e.Result;
 			updateNotification.Silent = _silent;
 			_log.Info(string.Format(Module1.ar<string>(1662503616u), updateNotification.ProductVersion));
 			OnUpdateAvailable(updateNotification);
@@ -123,14 +123,12 @@ public class UpdateCheckService : IUpdateCheckService
 		}
 	}
 
-	private Watermark.Models.UpdateNotification FetchUpdateNotification()
+	private UpdateNotification FetchUpdateNotification()
 	{
 		RestClient restClient = new RestClient(_updateEndpoint);
 		_log.Info(string.Format(Module1.ar<string>(225704255u), _updateEndpoint));
-		RestRequest restRequest = new RestRequest();
-		restRequest.Method = Method.GET;
-		RestRequest request = restRequest;
-		IRestResponse<Watermark.Models.UpdateNotification> restResponse = restClient.Execute<Watermark.Models.UpdateNotification>(request);
+		RestRequest request = new RestRequest { Method = Method.GET };
+		IRestResponse<UpdateNotification> restResponse = restClient.Execute<UpdateNotification>(request);
 		_log.Info(string.Format(Module1.ao<string>(2070603928u), restResponse.StatusCode));
 		if (restResponse.StatusCode != HttpStatusCode.OK)
 		{
@@ -139,7 +137,7 @@ public class UpdateCheckService : IUpdateCheckService
 		return restResponse.Data;
 	}
 
-	protected virtual void OnUpdateAvailable(Watermark.Models.UpdateNotification e)
+	protected virtual void OnUpdateAvailable(UpdateNotification e)
 	{
 		UpdateNotificationHandler handler = UpdateNotificationEvent;
 		if (handler != null)

@@ -10,25 +10,25 @@ internal static class WindowPlacement
 		{
 			return;
 		}
-		string[] array = windowState.Split('|');
-		string text = array[4];
-		if (text == Module1.ar<string>(1738882384u))
+		string[] parts = windowState.Split('|');
+		string state = parts[4];
+		if (state == Module1.ar<string>(1738882384u))
 		{
-			if (GetScreenLayout() != array[7])
+			if (GetScreenLayout() != parts[7])
 			{
 				return;
 			}
-			control.Left = double.Parse(array[0]);
-			control.Top = double.Parse(array[1]);
-			control.Width = double.Parse(array[2]);
-			control.Height = double.Parse(array[3]);
+			control.Left = double.Parse(parts[0]);
+			control.Top = double.Parse(parts[1]);
+			control.Width = double.Parse(parts[2]);
+			control.Height = double.Parse(parts[3]);
 			control.WindowStartupLocation = WindowStartupLocation.Manual;
 			control.WindowState = WindowState.Normal;
 		}
-		else if (text == Module1.ar<string>(3252060513u))
+		else if (state == Module1.ar<string>(3252060513u))
 		{
-			control.Left = double.Parse(array[5]);
-			control.Top = double.Parse(array[6]);
+			control.Left = double.Parse(parts[5]);
+			control.Top = double.Parse(parts[6]);
 			control.WindowStartupLocation = WindowStartupLocation.Manual;
 			control.WindowState = WindowState.Maximized;
 		}
