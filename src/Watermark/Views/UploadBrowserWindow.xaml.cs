@@ -415,7 +415,7 @@ ImageIO.SupportedEncoderImageFormats.Keys.Select(k => k.Item1).ToArray();
                         Header = Provider.Root.Name,
                         DataContext = Provider.Root
                     };
-                    int node = tvFolders.Items.Add(tvi);
+                    tvFolders.Items.Add(tvi);
                 }
 
                 var target = (parent ?? (TreeViewItem) tvFolders.Items[0]);

@@ -105,13 +105,13 @@ namespace Watermark.UploadProviders.Onedrive
             request.AddParameter("code", response["code"]);
             request.AddParameter("grant_type", "authorization_code");
 
-            var rspn = client.Execute(request);
-            if (rspn.StatusCode != HttpStatusCode.OK)
-                throw new Exception($"OneDrive Application API Error (2)! Response: {rspn.ErrorMessage}");
+            var tokenResponse = client.Execute(request);
+            if (tokenResponse.StatusCode != HttpStatusCode.OK)
+                throw new Exception($"OneDrive Application API Error (2)! Response: {tokenResponse.ErrorMessage}");
 
-            var o = JObject.Parse(rspn.Content);
+            var resultJson = JObject.Parse(tokenResponse.Content);
             JToken refresh;
-            if (!o.TryGetValue("refresh_token", out refresh))
+            if (!resultJson.TryGetValue("refresh_token", out refresh))
                 throw new Exception("OneDrive Application API Error (3)!");
 
             TrackUsage();
