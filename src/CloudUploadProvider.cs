@@ -12,20 +12,20 @@ public abstract class CloudUploadProvider : UploadProviderBase
     /// <summary>
     /// Uses the <c>OAuth</c> spec to provide an authorisation URI
     /// </summary>
-    /// <param name="appId">The API Key which has been generated through the developer login for the provider</param>
-    /// <param name="secret">The Application Secret which has been generated through the developer login for the provider</param>
+    /// <param name="state">The random state the sign-in window sends and expects back</param>
+    /// <param name="redirectUri">The URI the provider returns to once the user has decided</param>
     /// <returns>Formatted URI through which a user can authorise this application</returns>
-    public abstract string BuildLoginUrl(string appId, string secret);
+    public abstract string BuildLoginUrl(string state, string redirectUri);
 
     /// <summary>
     /// Produces a request URI in <c>OAuth</c> format for exchanging the request token for the access token for a user
     /// once authorised.
     /// </summary>
-    /// <param name="appId">The API Key which has been generated through the developer login for the provider</param>
-    /// <param name="secret">The Application Secret which has been generated through the developer login for the provider</param>
-    /// <param name="redirectUrl">The redirect URI that the provider returned to</param>
-    public abstract string RequestAccessToken(string appId, string secret,
-        Uri redirectUrl);
+    /// <param name="state">The random state the sign-in window sent</param>
+    /// <param name="redirectUri">The redirect URI the authorisation URI named</param>
+    /// <param name="url">The redirect URI that the provider returned to</param>
+    public abstract string RequestAccessToken(string state, string redirectUri,
+        Uri url);
 
     /// <summary>
     /// Determines whether the current authorisation URI has reached the final URI that will have the authorisation 

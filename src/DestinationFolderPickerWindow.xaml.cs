@@ -15,20 +15,20 @@ public partial class DestinationFolderPickerWindow : System.Windows.Window
     private UploadProviderCredential _credential;
     private ILog _log;
     private readonly Profile _profile;
-    private bool _shouldChangeShowDestinationUploadPath;
-    private bool _shouldShowDestinationPath;
-    private readonly AppInfo _payload;
+    private bool _selectFolder;
+    private bool _uploadPreview;
+    private readonly AppInfo _app;
 
-    public DestinationFolderPickerWindow(ILog log, UploadProvider provider, Profile profile, AppInfo payload)
+    public DestinationFolderPickerWindow(ILog log, UploadProvider provider, Profile profile, AppInfo app)
     {
-        if (payload.CurrentSession == null)
+        if (app.CurrentSession == null)
         {
             throw new System.Exception("null Profile");
         }
         InitializeComponent();
         _log = log;
         _profile = profile;
-        _payload = payload;
+        _app = app;
         DataContext = provider;
         providerNameLabel.Content = provider.ProviderName;
         providerIcon.Icon = provider.ProviderIcon;
@@ -60,7 +60,7 @@ public partial class DestinationFolderPickerWindow : System.Windows.Window
     public void Authorise()
     {
         Title = string.Format("{0} - {1} - {2}", ResourceStrings.LocalizedText102, _provider.ProviderName, _profile.Name);
-        _shouldChangeShowDestinationUploadPath = true;
+        _selectFolder = true;
         if (ShowDestinationUploadPath())
         {
             ShowDialog();
@@ -72,7 +72,7 @@ public partial class DestinationFolderPickerWindow : System.Windows.Window
     public void Publish()
     {
         Title = string.Format("{0} - {1} - {2}", ResourceStrings.LocalizedText108, _provider.ProviderName, _profile.Name);
-        _shouldShowDestinationPath = true;
+        _uploadPreview = true;
         if (!ShowDestinationUploadPath())
         {
             if (System.Windows.MessageBoxResult.Yes == System.Windows.MessageBox.Show(string.Format(ResourceStrings.LocalizedText111, _provider.ProviderName), ResourceStrings.LocalizedText096, System.Windows.MessageBoxButton.YesNo))
@@ -96,9 +96,9 @@ public partial class DestinationFolderPickerWindow : System.Windows.Window
         {
             return false;
         }
-        destinationPanel.Visibility = _shouldShowDestinationPath ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
-        providerComboBox.ItemsSource = ImageCodecs.Encoders.Keys.Select(k => k.Item1).ToArray();
-        providerComboBox.SelectedItem = ImageCodecs.FindDescriptionByFormatId(Settings.Default.DefaultProfileEncoder);
+        destinationPanel.Visibility = _uploadPreview ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
+        formatComboBox.ItemsSource = ImageCodecs.Encoders.Keys.Select(k => k.Item1).ToArray();
+        formatComboBox.SelectedItem = ImageCodecs.FindDescriptionByFormatId(Settings.Default.DefaultProfileEncoder);
         destinationPathTextBox.Text = _credential.UploadDestination?.Path;
         return true;
     }
@@ -142,11 +142,11 @@ public partial class DestinationFolderPickerWindow : System.Windows.Window
                 }
                 target = (UploadMetadata)((TreeViewItem) folderTree.SelectedItem).DataContext;
             }
-            if (_shouldShowDestinationPath)
+            if (_uploadPreview)
             {
                 FileInfo file = null;
                 if (string.IsNullOrEmpty(fileNameTextBox.Text)
-                    || providerComboBox.SelectedIndex < 0
+                    || formatComboBox.SelectedIndex < 0
                     || (!string.IsNullOrEmpty((file = new FileInfo(fileNameTextBox.Text)).Extension) && !IsEncodingSupported(file.Extension)))
                 {
                     System.Windows.MessageBox.Show(string.Format("{0}", ResourceStrings.LocalizedText080), ResourceStrings.LocalizedText009, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
@@ -155,11 +155,11 @@ public partial class DestinationFolderPickerWindow : System.Windows.Window
                 }
                 if (string.IsNullOrEmpty(file.Extension))
                 {
-                    file = new FileInfo(string.Format("{0}.{1}", fileNameTextBox.Text, ImageCodecs.Encoders.First(encoder => encoder.Key.Item1 == (string)providerComboBox.SelectedItem).Value.First()));
+                    file = new FileInfo(string.Format("{0}.{1}", fileNameTextBox.Text, ImageCodecs.Encoders.First(encoder => encoder.Key.Item1 == (string)formatComboBox.SelectedItem).Value.First()));
                 }
                 PublishFile(target, file);
             }
-            if (_shouldChangeShowDestinationUploadPath)
+            if (_selectFolder)
             {
                 _credential.UploadDestination = target;
                 Close();
@@ -179,7 +179,7 @@ public partial class DestinationFolderPickerWindow : System.Windows.Window
             var tempFileWithExtension = string.Format("{0}{1}", tempFile, f.Extension);
             File.Move(tempFile, tempFileWithExtension);
             tempFile = tempFileWithExtension;
-            _payload.Processor.Save(tempFile);
+            _app.Processor.Save(tempFile);
             var publishTask = _provider.PublishFileAsync(_credential, e, f.Name, tempFile, true);
             ConfigureButtons();
             await publishTask;

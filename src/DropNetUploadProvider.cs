@@ -56,33 +56,33 @@ internal sealed class DropNetUploadProvider : CloudUploadProvider
         });
     }
 
-    public override string BuildLoginUrl(string encodedBytes, string key)
+    public override string BuildLoginUrl(string state, string redirectUri)
     {
-        return _client.BuildAuthorizeUrl(OAuth2AuthorizationFlow.Code, key, encodedBytes);
+        return _client.BuildAuthorizeUrl(OAuth2AuthorizationFlow.Code, redirectUri, state);
     }
 
-    public override string RequestAccessToken(string codeOrToken, string state, Uri uri)
+    public override string RequestAccessToken(string state, string redirectUri, Uri uri)
     {
-        var enumerated = HttpUtility.ParseQueryString(uri.ToString().Remove(0, state.Length));
+        var query = HttpUtility.ParseQueryString(uri.ToString().Remove(0, redirectUri.Length));
 
-        if (enumerated.AllKeys.All(i => i != "code"))
+        if (query.AllKeys.All(i => i != "code"))
         {
             throw new Exception("Error during authentication");
         }
 
-        if (enumerated.AllKeys.All(i => i != "state"))
+        if (query.AllKeys.All(i => i != "state"))
         {
             throw new Exception("Error during authentication");
         }
 
-        if (enumerated["state"] != codeOrToken)
+        if (query["state"] != state)
         {
             throw new Exception("Error during authentication");
         }
 
         OnAuthorised();
 
-        return enumerated["code"];
+        return query["code"];
     }
 
     public override bool IsRedirectUri(Uri uri)

@@ -46,9 +46,9 @@ sealed class GoogleDriveProvider : CloudUploadProvider
             $"{AuthoriseBaseUrl}/o/oauth2/v2/auth?client_id={APIKey}&response_type=code&access_type=offline&immediate=1&force_promt=true&display=popup&scope={DriveService.Scope.Drive}&redirect_uri={redirectUrl}";
     }
 
-    public override string RequestAccessToken(string code, string redirectUrl, Uri hashFragment)
+    public override string RequestAccessToken(string state, string redirectUrl, Uri url)
     {
-        var collection = HttpUtility.ParseQueryString(hashFragment.ToString().Remove(0, redirectUrl.Length));
+        var collection = HttpUtility.ParseQueryString(url.ToString().Remove(0, redirectUrl.Length));
         var keys = collection.AllKeys;
 
         if (keys.All(a => a != "code"))
@@ -72,10 +72,10 @@ sealed class GoogleDriveProvider : CloudUploadProvider
         if (response.StatusCode != HttpStatusCode.OK)
             throw new Exception(string.Format("Unable to login to Google Drive at this time, please try again later ({0})", response.ErrorMessage));
 
-        var o = JObject.Parse(response.Content);
+        var resultJson = JObject.Parse(response.Content);
 
         JToken parsedToken = null;
-        if (o.TryGetValue("refresh_token", out parsedToken) == false) throw new Exception("Unable to obtain a token from the Google Drive API");
+        if (resultJson.TryGetValue("refresh_token", out parsedToken) == false) throw new Exception("Unable to obtain a token from the Google Drive API");
         return parsedToken.Value<string>();
     }
 
