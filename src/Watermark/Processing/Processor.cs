@@ -18,8 +18,6 @@ using Watermark.I8n;
 using Watermark.Lib;
 using Watermark.Models;
 
-using Guid = System.Guid;
-
 namespace Watermark.Processing;
 
 internal class Processor : IProcessor
